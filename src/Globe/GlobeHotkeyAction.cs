@@ -1,0 +1,13 @@
+namespace PeldeNor.Globe;
+
+/// <summary>
+/// None is the default value, so an unset action means no hotkey behaviour.
+/// </summary>
+internal enum GlobeHotkeyAction
+{
+    None,
+    HotkeyDown,
+    HotkeyToggle,
+    HotkeyCancel,
+    QuickEcho,
+}

@@ -1,0 +1,9 @@
+namespace PeldeNor.QuickEcho;
+
+public interface IQuickEchoScheduleExecutor
+{
+    Task<QuickEchoScheduleExecutionResult> ExecuteAsync(
+        QuickEchoSchedulePreparedContext prepared,
+        string traceId,
+        CancellationToken ct);
+}

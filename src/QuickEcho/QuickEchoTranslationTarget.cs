@@ -1,0 +1,10 @@
+namespace PeldeNor.QuickEcho;
+
+/// <summary>
+/// Only two target languages are defined for translation.
+/// </summary>
+public enum QuickEchoTranslationTarget
+{
+    Zh,
+    En,
+}
