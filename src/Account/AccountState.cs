@@ -1,6 +1,5 @@
 using System.Windows.Threading;
 
-using PeldeNor.Services;
 using PeldeNor.Util;
 
 namespace PeldeNor.Account;

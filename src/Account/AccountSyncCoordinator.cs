@@ -20,7 +20,7 @@ public sealed class AccountSyncCoordinator
 {
     public static string ResolveBaseUrl()
     {
-        var env = System.Environment.GetEnvironmentVariable("LORMETRO_API_BASE");
+        var env = System.Environment.GetEnvironmentVariable("LORMETRO_API_BASE_URL");
         // Trailing slashes are trimmed so callers can append "/path" without producing a double
         // slash.
         if (!string.IsNullOrWhiteSpace(env)) return env.TrimEnd('/');
@@ -82,9 +82,9 @@ public sealed class AccountSyncCoordinator
         _proactiveDelay = proactiveDelay ?? Task.Delay;
         Device = new ConsumerDevice();
         Auth = new AccountAuthApiClient(http, url, Device.Id, Session);
-        Profile = new AccountProfileApiClient(http, url, accessTokenResolver: () => Session.AccessTokenOrNull);
-        _notesApi = new NotesApiClient(http, url, accessTokenResolver: () => Session.AccessTokenOrNull);
-        _calendarApi = new CalendarApiClient(http, url, accessTokenResolver: () => Session.AccessTokenOrNull);
+        Profile = new AccountProfileApiClient(http, url, tokenProvider: () => Session.AccessTokenOrNull);
+        _notesApi = new NotesApiClient(http, url, tokenProvider: () => Session.AccessTokenOrNull);
+        _calendarApi = new CalendarApiClient(http, url, tokenProvider: () => Session.AccessTokenOrNull);
         NotesStore = new NotesLocalStore();
         CalendarStore = new CalendarLocalStore();
         _notesSync = new NotesSyncEngine(_notesApi, NotesStore, Device.Id);
@@ -274,8 +274,8 @@ public sealed class AccountSyncCoordinator
                 Attachments: Array.Empty<NoteAttachmentRefInput>(),
                 Starred: local.Starred);
             var request = new AccountNotesUpsertRequest(
-                Record: record,
-                MutationId: StableMutationId("note", local.NoteId),
+                Note: record,
+                ClientMutationId: StableMutationId("note", local.NoteId),
                 DeviceId: Device.Id,
                 BaseVersion: local.Version <= 1 ? (int?)null : local.Version - 1);
             var response = await _notesApi.UpsertAsync(request, ct, token).ConfigureAwait(false);
@@ -309,7 +309,7 @@ public sealed class AccountSyncCoordinator
             var token = Session.AccessTokenOrNull;
             if (CalendarStore.BindGeneration != gen) return false;
             var request = new UpsertCalendarEventRequest(
-                MutationId: StableMutationId("event", local.EventId),
+                ClientMutationId: StableMutationId("event", local.EventId),
                 DeviceId: Device.Id,
                 BaseVersion: local.Version <= 1 ? (int?)null : local.Version - 1,
                 Record: new UpsertCalendarEventRecordPayload(
@@ -331,7 +331,7 @@ public sealed class AccountSyncCoordinator
                     RruleText: local.RruleText,
                     ExceptionKind: local.ExceptionKind,
                     InstanceOriginalStartAtIso: local.InstanceOriginalStartAtIso,
-                    RelatedContactNamesJson: (string?)null));
+                    Origin: EventOrigin(local)));
             var response = await _calendarApi.UpsertEventAsync(request, ct, token).ConfigureAwait(false);
             if (response is null) return false;
             // Only the returned record is confirmed; a gen mismatch makes this return false
@@ -363,7 +363,7 @@ public sealed class AccountSyncCoordinator
             var token = Session.AccessTokenOrNull;
             if (CalendarStore.BindGeneration != gen) return false;
             var request = new UpsertCalendarTodoRequest(
-                MutationId: StableMutationId("todo", local.TodoId),
+                ClientMutationId: StableMutationId("todo", local.TodoId),
                 DeviceId: Device.Id,
                 BaseVersion: local.Version <= 1 ? (int?)null : local.Version - 1,
                 Record: new UpsertCalendarTodoRecordPayload(
@@ -395,9 +395,7 @@ public sealed class AccountSyncCoordinator
     /// </summary>
     public async Task<bool> LoginAsync(string phone, string password, CancellationToken ct = default)
     {
-        // Passing linkDeviceAnonymousData true asks the server to attach this device's data to the
-        // signed-in account.
-        var prof = await Auth.LoginPasswordAsync(phone, password, linkDeviceAnonymousData: true, ct).ConfigureAwait(false);
+        var prof = await Auth.LoginPasswordAsync(phone, password, rememberDevice: true, ct).ConfigureAwait(false);
         if (prof is null) return false;
         // Refresh comes before the pending sweep so local pending records are pushed after the
         // server state has been pulled in.
@@ -664,7 +662,7 @@ public sealed class AccountSyncCoordinator
                 if (NotesStore.BindGeneration != gen) break;
                 var req = new AccountNotesDeleteRequest(
                     NoteId: noteId,
-                    MutationId: System.Guid.NewGuid().ToString("N"),
+                    ClientMutationId: System.Guid.NewGuid().ToString("N"),
                     DeviceId: Device.Id,
                     BaseVersion: syncedVersion.Value);
                 var r = await _notesApi.DeleteAsync(req, ct, token).ConfigureAwait(false);
@@ -681,6 +679,11 @@ public sealed class AccountSyncCoordinator
     /// Entity-id-derived deterministic mutation id. A stable prefix keeps logs/metrics groupable.
     /// Matches UI-AF parity plan D6 (mutation_id = md5("<prefix>:<stable_id>")).
     /// </summary>
+    private static string EventOrigin(AccountCalendarEventRecord local) =>
+        // The record carries no origin: manual edits are tagged "manual", every other local
+        // write (the voice and Quick Echo paths) comes from Quick Echo.
+        string.Equals(local.SourceTag, "manual", StringComparison.OrdinalIgnoreCase) ? "local_manual" : "quick_echo";
+
     private static string StableMutationId(string prefix, string stableId)
     {
         using var md5 = System.Security.Cryptography.MD5.Create();

@@ -3,19 +3,6 @@ using PeldeNor.Account;
 
 namespace PeldeNor.Account;
 
-public enum DesktopLoginFirstPhase
-{
-    NeedsOnboarding,
-    SignedOut,
-    SignedIn
-}
-
-public enum DesktopProtectedActionKind
-{
-    Recording,
-    QuickEcho
-}
-
 public static class DesktopProtectedActionKindExtensions
 {
     /// <summary>
@@ -56,7 +43,7 @@ public readonly record struct DesktopLoginFirstGateState(
     DesktopProtectedActionKind? PendingAction = null)
 {
     /// <summary>
-    /// True for SignedOut as well as NeedsOnboarding, so any phase short of SignedIn sends the user
+    /// True for SignedOut as well as Restoring, so any phase short of SignedIn sends the user
     /// back through onboarding.
     /// </summary>
     public bool RequiresOnboarding => Phase != DesktopLoginFirstPhase.SignedIn;

@@ -1,4 +1,3 @@
-using PeldeNor.Services;
 using PeldeNor.Util;
 
 namespace PeldeNor.Account;

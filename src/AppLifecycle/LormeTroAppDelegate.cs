@@ -34,6 +34,9 @@ public static class LormeTroAppDelegate
     private static readonly object Sync = new();
     private static bool _bootstrapped;
 
+    /// <summary>The update coordinator the start made; the settings page checks through it.</summary>
+    public static UpdateCoordinator? Updates => _updateCoordinator;
+
     public static void Bootstrap(Application app)
     {
         // The flag is set under the lock so concurrent or repeated calls bootstrap once; Shutdown
@@ -66,7 +69,7 @@ public static class LormeTroAppDelegate
             () => coordinator.EnsureFreshTokenAsync(_appCts?.Token ?? CancellationToken.None),
             () => coordinator.ForceRefreshTokenAsync(_appCts?.Token ?? CancellationToken.None),
             coordinator.Device.Id,
-            "https://api.dictation.example");
+            AccountSyncCoordinator.ResolveBaseUrl());
 
         // Quick-echo recording bridge: the quick-echo panel drives capture through these hooks.
         var recordingController = _recordingController;
@@ -83,19 +86,19 @@ public static class LormeTroAppDelegate
                     }
                     return await recordingController.BeginQuickEchoCaptureAsync(onFinal);
                 },
-            stop:
+            stopForSlot:
                 () =>
                 {
                     // Stop the recording of the current slot; the panel stays open.
                     recordingController.StopQuickEchoForSlot();
                 },
-            cancelAll:
+            cancel:
                 root =>
                 {
                     // Discard the capture owned by this token.
                     recordingController.CancelQuickEchoCapture(root);
                 },
-            endFromHold:
+            end:
                 root =>
                 {
                     // End of a hold-to-talk for this token.
@@ -127,6 +130,7 @@ public static class LormeTroAppDelegate
 
         // UpdateCoordinator + check-version.
         _updateCoordinator = new UpdateCoordinator();
+        _updateCoordinator.StartBackgroundSchedule(_appCts.Token);
         _versionCheckService = new VersionCheckService();
         // check-version requires an upgrade: show the blocking forced-update page.
         _versionCheckService.ForceUpgradeRequired += ForceUpdateWindow.ShowBlocking;
@@ -212,7 +216,7 @@ public static class LormeTroAppDelegate
         }
 
         var verdict = await account
-            .PreflightRecordingQuotaAsync("recording_hotkey", cancellationToken: _appCts?.Token ?? CancellationToken.None)
+            .PreflightRecordingQuotaAsync("recording_hotkey", ct: _appCts?.Token ?? CancellationToken.None)
             .ConfigureAwait(false);
         if (verdict != AccountQuotaPreflightVerdict.Allowed)
         {
@@ -314,6 +318,8 @@ public static class LormeTroAppDelegate
         // Pending-submit bubble shared VM stop.
         PendingSubmitBubbleVM.Shared.Stop();
         PetStateController.Shared.Stop();
+        TerminalRemote.TerminalRemoteSidecar.Shared.Stop();
+        Notes.EchoLaudeSidecar.Shared.Stop();
     }
 }
 

@@ -347,7 +347,7 @@ public sealed class CalendarLocalStore
                 start,
                 occurrenceRawEnd,
                 e.AllDay,
-                locale: "",
+                origin: "",
                 sourceTag: e.SourceTag);
             // Each occurrence yields every day from StartDay up to but not including
             // EndExclusiveDay, so an empty interval yields no days.
@@ -397,10 +397,11 @@ public sealed class CalendarLocalStore
 
             r = new AccountCalendarEventRecord(
                 id, title, descriptionText, startAtIso, endAtIso, allDay, location,
-                status: status, sourceTag: sourceTag,
-                recordKind: recordKind, seriesId: derivedSeriesId,
-                recurrenceRule: recurrenceRule, rruleText: rruleText,
-                createdAtIso: created, updatedAtIso: now, version: version);
+                Status: status, SourceTag: sourceTag,
+                SourceIdentity: prev?.SourceIdentity!, DedupeKey: prev?.DedupeKey ?? "",
+                RecordKind: recordKind, SeriesId: derivedSeriesId!,
+                RecurrenceRule: recurrenceRule, RruleText: rruleText!,
+                CreatedAtIso: created, UpdatedAtIso: now, Version: version);
             _overlay.UpsertPendingEvent(r);
             Persist();
             // The generation is captured inside the lock so the callback can tell whether a later
@@ -427,13 +428,15 @@ public sealed class CalendarLocalStore
             var created = prev?.CreatedAtMs ?? now;
             var version = (prev?.Version ?? 0) + 1;
             r = new AccountCalendarTodoRecord(
-                id, title, contentText, timeHintText, completed,
-                status: completed ? "completed" : "active",
-                sourceTag: sourceTag,
-                createdAtMs: created, updatedAtMs: now,
-                completedAtMs: completed ? now : null,
-                version: version, changeId: Guid.NewGuid().ToString("N"),
-                sourceType: "local", createdFrom: "voice");
+                id, title, contentText, timeHintText!, completed,
+                Status: completed ? "completed" : "active",
+                SourceTag: sourceTag,
+                SourceIdentity: prev?.SourceIdentity!, DedupeKey: prev?.DedupeKey ?? "",
+                LinkedEventId: prev?.LinkedEventId ?? "",
+                CreatedAtMs: created, UpdatedAtMs: now,
+                CompletedAtMs: completed ? now : null, ArchivedAtMs: prev?.ArchivedAtMs,
+                Version: version, LastMutationId: Guid.NewGuid().ToString("N"),
+                LastMutatedByDeviceId: prev?.LastMutatedByDeviceId ?? "", Origin: prev?.Origin ?? "voice");
             _overlay.UpsertPendingTodo(r);
             Persist();
             gen = _bindGeneration;

@@ -59,6 +59,11 @@ public static class CalendarRecurringRuleHelper
         return ResolvedParts(textParts, objectParts);
     }
 
+    public static string? CanonicalRuleText(string? rruleText)
+    {
+        return CanonicalRuleText(rruleText, null);
+    }
+
     public static string? CanonicalRuleText(string? rruleText, JsonElement? recurrenceRule)
     {
         var parts = Parse(rruleText, recurrenceRule);

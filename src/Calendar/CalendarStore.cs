@@ -282,16 +282,13 @@ public sealed class CalendarStore : INotifyPropertyChanged
         _local.UpsertEvent(
             eventId: added.Id,
             title: title,
-            notes: "",
+            descriptionText: "",
             startAtIso: startAt.ToString("o"),
             endAtIso: endAt.ToString("o"),
             allDay: isAllDay,
             location: null,
             sourceTag: "voice",
-            review: "confirmed",
-            conflictMarker: null,
-            payload: null,
-            linkedTodoId: null
+            status: "confirmed"
         );
         return added;
     }

@@ -63,20 +63,21 @@ public sealed class CalendarViewModel
         string endAtIso,
         string description = "",
         bool allDay = false,
-        string? location = null)
+        string? location = null,
+        string? rruleText = null,
+        JsonElement? recurrenceRule = null)
         => _store.UpsertEvent(
             eventId: null,
             title: title,
-            description: description,
-            startAt: startAtIso,
-            endAt: endAtIso,
+            descriptionText: description,
+            startAtIso: startAtIso,
+            endAtIso: endAtIso,
             allDay: allDay,
             location: location,
-            source: "voice",
+            sourceTag: "voice",
             status: "confirmed",
-            remindOffsetMinutes: null,
-            lifecycle: null,
-            previousState: null);
+            rruleText: string.IsNullOrEmpty(rruleText) ? null : rruleText,
+            recurrenceRule: recurrenceRule);
 
     public AccountCalendarTodoRecord AppendTodo(string title, string contentText = "", string? timeHintText = null)
         => _store.UpsertTodo(
@@ -85,7 +86,7 @@ public sealed class CalendarViewModel
             contentText: contentText,
             timeHintText: timeHintText,
             completed: false,
-            source: "voice");
+            sourceTag: "voice");
 
     public AccountCalendarTodoRecord? ToggleTodo(string todoId) => _store.ToggleTodo(todoId);
 

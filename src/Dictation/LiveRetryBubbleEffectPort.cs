@@ -27,7 +27,7 @@ public sealed class LiveRetryBubbleEffectPort : IRetryBubbleEffectPort
     /// Cancelling is expressed as an AbortEvent on the bus; atMs is passed through unchanged.
     /// </summary>
     public void CancelTurn(string turnId, string rootTurnId, string reason, long atMs)
-        => _bus.Emit(new AbortEvent(new AbortPayload(turnId, rootTurnId, reason, atMs)));
+        => _bus.Emit(new AbortEvent(new AbortPayload(turnId, rootTurnId, reason, atMs, TraceId: "")));
 
     /// <summary>
     /// Goes through the static hook, so with nothing registered the stop is only logged, not

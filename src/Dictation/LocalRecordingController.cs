@@ -128,11 +128,12 @@ public sealed class LocalRecordingController : IDisposable, IAsyncDisposable
                 {
                     var reasonStr = abort.Payload.Reason ?? "";
                     // A reason containing "user" or "cancel", matched case-insensitively, maps to
-                    // UserGiveUp. Any other reason, including a null reason, maps to Superseded.
+                    // UserGiveUp. Any other reason, including a null reason, maps to InternalTimeout, the
+                    // only reason the native side knows that no user gave.
                     var cancelReason = reasonStr.Contains("user", StringComparison.OrdinalIgnoreCase)
                         || reasonStr.Contains("cancel", StringComparison.OrdinalIgnoreCase)
                         ? Vad2CancelReason.UserGiveUp
-                        : Vad2CancelReason.Superseded;
+                        : Vad2CancelReason.InternalTimeout;
                     _engine.Cancel(cancelReason);
                 }
                 Logger.Info($"local_recording_abort_stop_producer root={root} reason={abort.Payload.Reason}");
@@ -208,12 +209,12 @@ public sealed class LocalRecordingController : IDisposable, IAsyncDisposable
             await _audio.StartAsync().ConfigureAwait(false);
 
             _bus.Emit(new VoiceClickEvent(new VoiceClickPayload(
-                RootTurnId: rootTurnId, AttemptTurnId: rootTurnId,
-                TimestampMs: nowMs, TraceId: traceId)));
+                RootTurnId: rootTurnId, TurnId: rootTurnId,
+                AtMs: nowMs, TraceId: traceId)));
             _bus.Emit(new RecordingStartedEvent(new RecordingStartedPayload(
-                RootTurnId: rootTurnId, AttemptTurnId: rootTurnId,
-                RecordingGeneration: gen, TimestampMs: nowMs,
-                TriggerSource: "globe_hotkey", TraceId: traceId)));
+                RootTurnId: rootTurnId, TurnId: rootTurnId,
+                Generation: gen, AtMs: nowMs,
+                Source: "globe_hotkey", TraceId: traceId)));
 
             Logger.Info($"local_recording_started root_turn={rootTurnId}");
         }
@@ -282,8 +283,8 @@ public sealed class LocalRecordingController : IDisposable, IAsyncDisposable
         var elapsedMs = (int)Math.Max(0, nowMs - startedAtMs);
 
         _bus.Emit(new RecordingStoppedEvent(new RecordingStoppedPayload(
-            RootTurnId: rootTurnId, AttemptTurnId: rootTurnId,
-            RecordingGeneration: _recordingGeneration, TimestampMs: nowMs,
+            RootTurnId: rootTurnId, TurnId: rootTurnId,
+            Generation: _recordingGeneration, AtMs: nowMs,
             ElapsedMs: elapsedMs, Reason: reason, TraceId: traceId)));
 
         Logger.Info($"local_recording_stopped root_turn={rootTurnId} elapsed_ms={elapsedMs} reason={reason}");
@@ -439,9 +440,9 @@ public sealed class LocalRecordingController : IDisposable, IAsyncDisposable
         _engine.BeginQuickEcho(boundRoot, text =>
         {
             _bus.Emit(new TextInsertedEvent(new TextInsertedPayload(
-                RootTurnId: boundRoot, AttemptTurnId: "", InsertedChars: text.Length,
-                Method: "<quick_echo_route>",
-                TimestampMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), TraceId: null)));
+                LogicalTurnId: boundRoot, AttemptTurnId: "", TextLen: text.Length,
+                AppName: "<quick_echo_route>",
+                AtMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), TraceId: null!)));
             onFinalTranscript(text);
         });
         // The generation is bumped only after the engine is bound to the root, so the returned
@@ -567,19 +568,19 @@ public sealed class LocalRecordingController : IDisposable, IAsyncDisposable
                 // for this root cannot produce a second insertion.
                 _engine.SuppressLogicalTurn(root);
                 _bus.Emit(new ScreenInsertReadyEvent(new ScreenInsertReadyPayload(
-                    RootTurnId: root, AttemptTurnId: attemptTurn,
-                    FinalText: text,
-                    TimestampMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                    TraceId: null)));
+                    LogicalTurnId: root, AttemptTurnId: attemptTurn,
+                    Text: text,
+                    AtMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                    TraceId: null!)));
                 Logger.Info($"local_recording_asr_fallback_ready root_turn={root} text_len={text.Length} reason={reason}");
                 return true;
             }
             // 空文字：不发 ready（会触发粘贴），改发 0 字的 text_inserted 收尾本轮。
             _bus.Emit(new TextInsertedEvent(new TextInsertedPayload(
-                RootTurnId: root, AttemptTurnId: attemptTurn,
-                InsertedChars: 0, Method: "<local_asr_empty>",
-                TimestampMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                TraceId: null)));
+                LogicalTurnId: root, AttemptTurnId: attemptTurn,
+                TextLen: 0, AppName: "<local_asr_empty>",
+                AtMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                TraceId: null!)));
             Logger.Info($"local_recording_asr_fallback_empty root_turn={root} reason={reason}");
             return false;
         }

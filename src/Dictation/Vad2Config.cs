@@ -21,8 +21,8 @@ public sealed class Vad2Config
 
     public string Name { get; init; } = "";
 
-    public Vad2ChainCfg Chain { get; init; } = null!;
-    public Vad2RuntimeCfg Runtime { get; init; } = null!;
+    public Vad2ChainCfg Chain { get; init; }
+    public Vad2RuntimeCfg Runtime { get; init; }
 
     /// <summary>
     /// A null naming policy leaves the JsonPropertyName attributes as the only mapping; comments

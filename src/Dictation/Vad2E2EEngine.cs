@@ -416,10 +416,10 @@ public sealed class Vad2E2EEngine : IDisposable
             _lifecycleBus.Emit(new ScreenInsertReadyEvent(
                 new ScreenInsertReadyPayload(
                     LogicalTurnId: logical,
-                    AttemptId: attemptTurn,
+                    AttemptTurnId: attemptTurn,
                     Text: text,
-                    UnixMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                    DraftId: null))));
+                    AtMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                    TraceId: null!))));
     }
 
     internal void OnTextHeldFailed(string reason, string turnId, nint ctx)

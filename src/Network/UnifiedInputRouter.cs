@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Net.WebSockets;
 using System.Threading.Tasks.Sources;
-using Microsoft.Extensions.Logging;
 using NAudio.CoreAudioApi;
 
 namespace PeldeNor.Network;

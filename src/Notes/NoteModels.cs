@@ -4,18 +4,6 @@ namespace PeldeNor.Notes;
 
 // 语音笔记的领域模型。
 
-/// <summary>笔记种类：一条灵感 / 一份日记。</summary>
-public enum NoteKind { Idea, Diary }
-
-/// <summary>笔记归属的工作流：发散区（Scratch）或终稿区（Final）。</summary>
-public enum NoteBoardId { Scratch, Final }
-
-/// <summary>发散区工作流状态。</summary>
-public enum NoteWorkflowState { Draft, Reviewing, Archived }
-
-/// <summary>附件类型：目前只有图片。</summary>
-public enum NoteAttachmentType { Image }
-
 /// <summary>笔记内引用的附件。</summary>
 public sealed record NoteAttachmentRefInput(
     [property: JsonPropertyName("attachmentId")] string AttachmentId,

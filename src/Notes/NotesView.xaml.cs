@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
-using PeldeNor.AccountNotes;
 using PeldeNor.AppLifecycle;
 using PeldeNor.Localization;
 using PeldeNor.Shared;

@@ -28,13 +28,11 @@ public sealed class PetListeningDotsManager : IDisposable
     {
         switch (state)
         {
-            case PetState.Listening:
-            case PetState.ProcessingPartial:
-            case PetState.ProcessingFinal:
+            case PetState.Recording:
                 Show($"state_{state.ToString().ToLowerInvariant()}");
                 break;
-            case PetState.TextInserted:
-            case PetState.Error:
+            case PetState.Celebrating:
+            case PetState.Idle:
                 Hide($"state_{state.ToString().ToLowerInvariant()}");
                 break;
         }

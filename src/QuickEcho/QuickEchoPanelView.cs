@@ -9,7 +9,6 @@ using PeldeNor.Home;
 using PeldeNor.Localization;
 using PeldeNor.Network;
 using PeldeNor.Notes;
-using PeldeNor.QuotaGate;
 using PeldeNor.Shared;
 using PeldeNor.TextInsert;
 using PeldeNor.Util;
@@ -252,7 +251,7 @@ public partial class QuickEchoPanelView : UserControl
                 QuickEchoCaptureHooks.End(_voiceCaptureRoot);
             }
             ResetVoiceState();
-            _vm.ShowResult(AppL10n.Tr("qec.no_audio_retry"), isFailure: true, countdown: null);
+            _vm.ShowResult(AppL10n.Tr("qec.no_audio_retry"), failure: true, autoHideSeconds: null);
             return;
         }
 
@@ -504,7 +503,7 @@ public partial class QuickEchoPanelView : UserControl
         {
             if (generation != _turnGeneration) return;
             var fixable = QuickEchoFailureMessageMapper.IsSettingsFixable(ex);
-            _vm.ShowResult(QuickEchoFailureMessageMapper.Map(ex, slot.Label), isFailure: true, countdown: null);
+            _vm.ShowResult(QuickEchoFailureMessageMapper.Map(ex, slot.Label), failure: true, autoHideSeconds: null);
             // The flag is set after ShowResult because Render clears it whenever the state is not
             // Result. The explicit Render call then shows the settings button.
             _resultSettingsFixable = fixable;
@@ -729,10 +728,10 @@ public partial class QuickEchoPanelView : UserControl
             case QuickEchoBlockedActionKind.Account:
                 ShowAccountSettings();
                 break;
-            case QuickEchoBlockedActionKind.Continue:
-            // Continue and Cancel both just remove the overlay and return to the selection grid.
+            case QuickEchoBlockedActionKind.Retry:
+            // Retry and Dismiss both just remove the overlay and return to the selection grid.
             // Neither of them retries the blocked request.
-            case QuickEchoBlockedActionKind.Cancel:
+            case QuickEchoBlockedActionKind.Dismiss:
                 HideBlockedSurface();
                 StatusText.Text = "";
                 break;

@@ -185,25 +185,25 @@ public static class QuickEchoScheduleMutationBridge
         // key. Without a rule it is a single event.
         var singleEvent = recurrenceRule is null;
         return new UpsertCalendarEventRecordPayload(
-            LocalId: null,
+            EventId: null!,
             Title: NormalizedTitle(payload.Title, "未命名日程"),
             DescriptionText: payload.DescriptionText ?? "",
-            StartAt: payload.StartAtIso,
-            EndAt: payload.EndAtIso,
+            StartAtIso: payload.StartAtIso,
+            EndAtIso: payload.EndAtIso,
             AllDay: payload.AllDay,
             Location: payload.Location ?? "",
             Status: "confirmed",
-            Source: "echo_ai",
-            SourceIdentity: null,
+            SourceTag: "echo_ai",
+            SourceIdentity: null!,
             DedupeKey: dedupeKey,
-            CalendarKind: "gregorian",
-            EntryKind: singleEvent ? "single" : "series_master",
-            RecurringEventId: singleEvent ? null : dedupeKey,
-            RecurrenceRuleElement: RecurrenceRuleElement(recurrenceRule),
-            RRuleText: recurrenceRule,
-            ExcludedDatesText: null,
-            InstanceOverridesText: null,
-            OriginKind: "quick_echo");
+            CalendarSystem: "gregorian",
+            RecordKind: singleEvent ? "single" : "series_master",
+            SeriesId: singleEvent ? null! : dedupeKey,
+            RecurrenceRule: RecurrenceRuleElement(recurrenceRule),
+            RruleText: recurrenceRule!,
+            ExceptionKind: null!,
+            InstanceOriginalStartAtIso: null!,
+            Origin: "quick_echo");
     }
 
     public static UpsertCalendarTodoRecordPayload ToTodoUpsertPayload(
@@ -212,21 +212,21 @@ public static class QuickEchoScheduleMutationBridge
         string dedupeKey)
     {
         return new UpsertCalendarTodoRecordPayload(
-            LocalId: null,
+            TodoId: null!,
             Title: NormalizedTitle(payload.Title, "未命名待办"),
-            DescriptionText: NormalizedOptional(payload.ContentText) ??
+            ContentText: NormalizedOptional(payload.ContentText) ??
                 NormalizedOptional(transcriptText) ?? "",
             TimeHintText: NormalizedOptional(payload.TimeHintText) ??
                 TodoTimeHint(payload.DueAtIso),
-            IsAllDay: false,
+            Completed: false,
             Status: "active",
-            Source: "echo_ai",
-            SourceIdentity: null,
+            SourceTag: "echo_ai",
+            SourceIdentity: null!,
             DedupeKey: dedupeKey,
-            "",
-            null,
-            null,
-            OriginKind: "quick_echo");
+            LinkedEventId: "",
+            CompletedAtMs: null,
+            ArchivedAtMs: null,
+            Origin: "quick_echo");
     }
 
     public static string TodoTimeHint(string? dueAtIso)

@@ -32,12 +32,12 @@ public static class QuickEchoScheduleScene2Pipeline
 
         var promptSelection = ResolvePromptSelection(fallbackMode, promptBundleStore);
 
-        // The runtime context comes first and the prompt second, joined by a newline; both are
-        // always present even if one is empty.
+        // The runtime context comes first and the transcript second, joined by a newline; both are
+        // always present even if one is empty. The prompt goes to the model as the system prompt.
         var modelInputText = string.Join("\n", new[]
         {
             temporal.RuntimeContextText,
-            promptSelection.Text,
+            modelTranscript,
         });
 
         return new QuickEchoSchedulePreparedContext(
@@ -48,12 +48,12 @@ public static class QuickEchoScheduleScene2Pipeline
             Scene2PromptText: promptSelection.Text,
             Scene2PromptVersion: promptSelection.Version,
             Scene2PromptSource: promptSelection.Source,
+            SystemPromptText: promptSelection.Text,
             ModelInputText: modelInputText,
-            BackendTranscript: modelTranscript,
-            SkippedGuardReason: temporal.SkippedByRecurringGuard,
+            SkippedByRecurringGuard: temporal.SkippedByRecurringGuard,
             ReplacementCount: temporal.Replacements.Count,
-            LocalNow: localNow,
-            LocalTimeZone: localZone);
+            Now: localNow,
+            TimeZone: localZone);
     }
 
     /// <summary>

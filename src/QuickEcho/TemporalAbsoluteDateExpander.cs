@@ -349,3 +349,12 @@ public static class TemporalAbsoluteDateExpander
         return new DateTimeOffset(localDate, LocalTimeZone.GetUtcOffset(localDate));
     }
 }
+
+public sealed record TemporalAbsoluteDateExpandResult(
+    string OriginalText,
+    string NormalizedText,
+    string ExpandedText,
+    IReadOnlyList<TemporalAbsoluteDateReplacement> Replacements,
+    bool SkippedByRecurringGuard);
+
+public sealed record TemporalAbsoluteDateReplacement(string SourceText, string TargetText);

@@ -88,18 +88,19 @@ public sealed class TemporalPreprocessor
         }
 
         return LlmRuntimeContextPromptBuilder.Build(new LlmRuntimeContextPromptBuilder.Input(
-            SceneId: "scene2",
-            TranscriptSource: "voice_transcript",
-            CaptureType: "schedule_capture",
+            PromptScene: "scene2",
+            SourceChannel: "voice_transcript",
+            ActionType: "schedule_capture",
             Timezone: timezone,
             NowMs: nowMs,
-            Capability: new VoiceQuickEchoCapabilityContract(
-                ContractId: "quick_echo_temporal_preprocessor",
-                Entry: "voice",
-                Mode: "schedule_or_todo_handoff",
-                SelectedAiProviderReady: "ok"),
-            ExtraInstructions: null,
-            ExtraFacts: lines));
+            RuntimeContract: new VoiceQuickEchoCapabilityContract(
+                SlotId: "quick_echo_temporal_preprocessor",
+                SourceKind: "voice",
+                ExecutionKind: "schedule_or_todo_handoff",
+                AvailabilityVerdict: "ok",
+                PromptBindingKeys: null),
+            ContractLines: null,
+            ExtraLines: lines));
     }
 
     /// <summary>

@@ -44,7 +44,7 @@ namespace PeldeNor.Settings
                 var client = new ApiClient(
                     AppServices.SharedHttp,
                     baseUrl,
-                    getAccessToken: () => coordinator.Session.AccessTokenOrNull,
+                    accessTokenProvider: () => coordinator.Session.AccessTokenOrNull,
                     forceRefreshAccessToken: ct => coordinator.ForceRefreshTokenAsync(ct));
                 var device = new ConsumerDevice(null);
                 await PromptBundleStore.Shared.ForceSyncAsync(client, device.Id, "settings_manual");

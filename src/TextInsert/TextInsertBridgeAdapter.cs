@@ -97,9 +97,9 @@ public class TextInsertBridgeAdapter
             _bus.Emit(new Dictation.TextInsertedEvent(new Dictation.TextInsertedPayload(
                 LogicalTurnId: logicalTurnId,
                 AttemptTurnId: attemptTurnId,
-                InsertedLen: 0,
-                FilterReason: "<filter_empty>",
-                TimestampUnixMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                TextLen: 0,
+                AppName: "<filter_empty>",
+                AtMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                 TraceId: traceId)));
             return InsertOutcome.FilterEmpty;
         }
@@ -114,9 +114,9 @@ public class TextInsertBridgeAdapter
             _bus.Emit(new Dictation.TextInsertedEvent(new Dictation.TextInsertedPayload(
                 LogicalTurnId: logicalTurnId,
                 AttemptTurnId: attemptTurnId,
-                InsertedLen: 0,
-                FilterReason: "<empty_set_marker>",
-                TimestampUnixMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                TextLen: 0,
+                AppName: "<empty_set_marker>",
+                AtMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                 TraceId: traceId)));
             return InsertOutcome.EmptySetMarker;
         }
@@ -152,9 +152,9 @@ public class TextInsertBridgeAdapter
         _bus.Emit(new Dictation.TextInsertedEvent(new Dictation.TextInsertedPayload(
             LogicalTurnId: logicalTurnId,
             AttemptTurnId: attemptTurnId,
-            InsertedLen: insertedLen,
-            FilterReason: null,
-            TimestampUnixMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            TextLen: insertedLen,
+            AppName: null!,
+            AtMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             TraceId: traceId)));
         return InsertOutcome.Inserted(insertedLen);
     }
