@@ -31,6 +31,7 @@ public static class LormeTroAppDelegate
     private static PetListeningDotsManager? _petListeningDotsManager;
     private static PetRecordingCountdownManager? _petRecordingCountdownManager;
     private static PetLifecycleBridge? _petLifecycleBridge;
+    private static IDisposable? _screenInsertSubscription;
     private static readonly object Sync = new();
     private static bool _bootstrapped;
 
@@ -70,6 +71,9 @@ public static class LormeTroAppDelegate
             () => coordinator.ForceRefreshTokenAsync(_appCts?.Token ?? CancellationToken.None),
             coordinator.Device.Id,
             AccountSyncCoordinator.ResolveBaseUrl());
+
+        // "ready" triggers the paste: recognised text from either engine is typed into the focused app.
+        _screenInsertSubscription = SubscribeScreenInsert(lifecycleBus, new LiveRetryBubbleEffectPort(lifecycleBus));
 
         // Quick-echo recording bridge: the quick-echo panel drives capture through these hooks.
         var recordingController = _recordingController;
@@ -179,6 +183,23 @@ public static class LormeTroAppDelegate
         // Shutdown is tied to the Exit event of the passed-in Application.
         app.Exit += (_, _) => Shutdown();
     }
+
+    /// <summary>Types every ScreenInsertReadyEvent's text into the focused app through the port.</summary>
+    internal static IDisposable SubscribeScreenInsert(RecordingLifecycleBus bus, IRetryBubbleEffectPort port) =>
+        bus.Subscribe(async ev =>
+        {
+            if (ev is not ScreenInsertReadyEvent ready) return;
+            var p = ready.Payload;
+            try
+            {
+                var outcome = await port.InsertAsync(p.Text, p.LogicalTurnId, p.AttemptTurnId, p.TraceId ?? "").ConfigureAwait(false);
+                Logger.Info($"screen_insert_done logical={p.LogicalTurnId} outcome={outcome}");
+            }
+            catch (Exception ex)
+            {
+                Logger.Error($"screen_insert_failed logical={p.LogicalTurnId} err={ex.Message}");
+            }
+        });
 
     /// <summary>Toggles recording behind the account and quota gates.</summary>
     public static void RequestToggleRecording()
@@ -303,6 +324,8 @@ public static class LormeTroAppDelegate
         _appCts = null;
         _globeHotkeyHook?.Dispose();
         _globeHotkeyHook = null;
+        _screenInsertSubscription?.Dispose();
+        _screenInsertSubscription = null;
         _petRecordingCountdownManager?.Dispose();
         _petRecordingCountdownManager = null;
         _petLifecycleBridge?.Dispose();

@@ -30,9 +30,9 @@ public sealed class LocalRecordingController : IDisposable, IAsyncDisposable
     private readonly AudioCaptureEngine _audio;
     private readonly RecordingLifecycleBus _bus;
 
-    private readonly Func<string> _authTokenProvider;
-    private readonly Func<Task<string>>? _ensureFreshAuthTokenAsync;
-    private readonly Func<Task<string>>? _forceRefreshAuthTokenAsync;
+    private readonly Func<string?> _authTokenProvider;
+    private readonly Func<Task<string?>>? _ensureFreshAuthTokenAsync;
+    private readonly Func<Task<string?>>? _forceRefreshAuthTokenAsync;
     private readonly string _deviceId;
     private readonly string _backendBaseUrl;
 
@@ -68,9 +68,9 @@ public sealed class LocalRecordingController : IDisposable, IAsyncDisposable
         AudioCaptureEngine audio,
         RecordingLifecycleBus bus,
         LocalAsrFallback localAsr,
-        Func<string> authTokenProvider,
-        Func<Task<string>>? ensureFreshAuthTokenAsync,
-        Func<Task<string>>? forceRefreshAuthTokenAsync,
+        Func<string?> authTokenProvider,
+        Func<Task<string?>>? ensureFreshAuthTokenAsync,
+        Func<Task<string?>>? forceRefreshAuthTokenAsync,
         string deviceId,
         string backendBaseUrl = "https://api.voice-service.example")
     {
@@ -364,7 +364,7 @@ public sealed class LocalRecordingController : IDisposable, IAsyncDisposable
         _ = HandleTextHeldFailedAsync(reason, logicalTurn, attemptTurn);
     }
 
-    private async Task<string> RefreshNativeAuthTokenAsync()
+    private async Task<string?> RefreshNativeAuthTokenAsync()
     {
         if (_ensureFreshAuthTokenAsync is null)
         {

@@ -27,6 +27,12 @@ namespace PeldeNor.Home
             // The ListBox binds SelectedValue to CurrentTab, so the switcher must be the
             // DataContext before any binding resolves.
             DataContext = _tabSwitcher;
+            // As MainWindow does for onboarding: the web page when its bundle is ready, else the
+            // native view.
+            CalendarPage.Content = Settings.SurfaceLoader.BundleReady("calendar") ? new Calendar.CalendarWebView() : new Calendar.CalendarView();
+            NotesPage.Content = Settings.SurfaceLoader.BundleReady("notes") ? new Notes.NotesWebView() : new Notes.NotesView();
+            PetPage.Content = Settings.SurfaceLoader.BundleReady("pet") ? new Pet.PetSurfaceWebView() : new Pet.PetDexView();
+            SettingsPage.Content = Settings.SurfaceLoader.BundleReady("settings") ? new Settings.SettingsWebView() : new Settings.SettingsRootView();
 
             // App 启动先 fast path 下全局账户状态。
             if (AppLifecycle.AppServices.Coordinator != null)

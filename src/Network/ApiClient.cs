@@ -27,6 +27,9 @@ public partial class ApiClient
     /// </summary>
     public const string QuickEchoLlmCompatibleModeEndpoint = "https://dashscope.aliyuncs.com/compatible-mode/v1/chat/completions";
 
+    private static string LlmEndpoint =>
+        Environment.GetEnvironmentVariable("LORMETRO_LLM_ENDPOINT_URL") is { Length: > 0 } url ? url : QuickEchoLlmCompatibleModeEndpoint;
+
     private readonly HttpClient _http;
     private readonly string _baseUrl;
     private readonly Func<string?>? _accessTokenProvider;
@@ -232,8 +235,8 @@ public partial class ApiClient
             // reports then use that value as the id.
             var candidateId = string.IsNullOrWhiteSpace(item.CandidateId) ? model : item.CandidateId!.Trim();
             // A missing grantTtlSec becomes 0. The candidate's own endpoint field is ignored in
-            // favour of the fixed constant.
-            output.Add(new LlmDispatchCandidate(candidateId, model, grant, QuickEchoLlmCompatibleModeEndpoint, item.GrantTtlSec ?? 0, transport));
+            // favour of the fixed constant, or of LORMETRO_LLM_ENDPOINT_URL where it is set.
+            output.Add(new LlmDispatchCandidate(candidateId, model, grant, LlmEndpoint, item.GrantTtlSec ?? 0, transport));
         }
         return output;
     }

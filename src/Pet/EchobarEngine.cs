@@ -133,7 +133,7 @@ internal sealed class EchobarEngine : IDisposable
         EchobarNative.echobar_pet_set_fun(_handle, on ? 1 : 0);
     }
 
-    public void PetVisualMode(string mode, double timeoutMs = 0)
+    public void PetVisualMode(string? mode, double timeoutMs = 0)
     {
         if (_handle == 0) return;
         EchobarNative.echobar_pet_visual_mode(_handle, mode, timeoutMs);

@@ -70,7 +70,7 @@ internal static class EchobarNative
 
     [DllImport(DLL, CallingConvention = CallingConvention.Cdecl)]
     public static extern void echobar_pet_visual_mode(IntPtr game,
-        [MarshalAs(UnmanagedType.LPUTF8Str)] string mode,
+        [MarshalAs(UnmanagedType.LPUTF8Str)] string? mode,
         double timeoutMs);
 
     /// <summary>

@@ -19,6 +19,7 @@ public sealed class PetLifecycleBridge : IDisposable
     private readonly PetRecordingCountdownManager? _recordingCountdownManager;
     private readonly PetVisibilityStore _visibilityStore;
     private readonly PetPlacementStore _placementStore;
+    private readonly Account.AccountStateStore _account = AppLifecycle.AppServices.EnsureAccountState();
     private PetWindow? _petWindow;
     private bool _started;
 
@@ -64,7 +65,7 @@ public sealed class PetLifecycleBridge : IDisposable
         // Applied before Show so the first frame already reflects the current state and the dots
         // get a valid PetRect.
         ApplyState(_stateController.State);
-        if (_visibilityStore.IsPetVisible)
+        if (ShowsPet)
         {
             _petWindow.Show();
         }
@@ -73,6 +74,18 @@ public sealed class PetLifecycleBridge : IDisposable
         _stateController.PropertyChanged += OnStateControllerPropertyChanged;
         _visibilityStore.PropertyChanged += OnVisibilityChanged;
         _placementStore.PropertyChanged += OnPlacementChanged;
+        _account.PropertyChanged += OnAccountChanged;
+    }
+
+    /// <summary>The pet shows only when the user wants it and the sign-in gate allows it.</summary>
+    private bool ShowsPet => _visibilityStore.IsPetVisible && _account.LoginFirstGate().AllowsPetWindow;
+
+    private void OnAccountChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(Account.AccountStateStore.LoginFirstPhase))
+        {
+            ApplyVisibility(ShowsPet);
+        }
     }
 
     private void OnPlacementChanged(object? sender, PropertyChangedEventArgs e)
@@ -99,7 +112,7 @@ public sealed class PetLifecycleBridge : IDisposable
     {
         if (e.PropertyName == nameof(PetVisibilityStore.IsPetVisible))
         {
-            ApplyVisibility(_visibilityStore.IsPetVisible);
+            ApplyVisibility(ShowsPet);
             return;
         }
 
@@ -187,7 +200,7 @@ public sealed class PetLifecycleBridge : IDisposable
     /// </summary>
     private void SyncDots(PetState state)
     {
-        if (_visibilityStore.IsPetVisible)
+        if (ShowsPet)
         {
             _listeningDotsManager.UpdateForState(state);
         }
@@ -233,6 +246,7 @@ public sealed class PetLifecycleBridge : IDisposable
             _stateController.PropertyChanged -= OnStateControllerPropertyChanged;
             _visibilityStore.PropertyChanged -= OnVisibilityChanged;
             _placementStore.PropertyChanged -= OnPlacementChanged;
+            _account.PropertyChanged -= OnAccountChanged;
             _started = false;
         }
 

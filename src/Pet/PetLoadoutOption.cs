@@ -57,7 +57,7 @@ public sealed class PetLoadoutOption
     }
 
     /// <summary>Parse a stored raw value; unknown → <see cref="PenguinPaopao"/>.</summary>
-    public static PetLoadoutOption FromRawValue(string raw)
+    public static PetLoadoutOption FromRawValue(string? raw)
     {
         foreach (var option in All)
         {

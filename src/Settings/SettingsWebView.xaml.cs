@@ -305,7 +305,10 @@ public partial class SettingsWebView : UserControl
                 return (true, null, null);
 
             case "getPermissionStatus":
-                return (true, new { voice = true, recording = true }, null);
+            {
+                var micAllowed = MicPermissionService.GetStatus() == MicPermissionStatus.Allowed;
+                return (true, new { voice = micAllowed, recording = micAllowed }, null);
+            }
 
             case "openSystemSettings":
                 OpenSystemSettings(Arg(args, 0));

@@ -66,7 +66,7 @@ public sealed class OnboardingCoordinator : INotifyPropertyChanged
 
     // App 启动时 / 用户登录后调用，把 coordinator 绑定到当前 accountId 对应的进度文件。
     // 切换账号会触发 reload，旧文件保留、新账号从默认 Welcome 起步（除非文件已存在）。
-    public void Bind(string accountId)
+    public void Bind(string? accountId)
     {
         // A null id is treated as empty, so binding null while unbound is a no-op and keeps the
         // default file.

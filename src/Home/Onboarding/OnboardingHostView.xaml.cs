@@ -8,8 +8,8 @@ using System.Windows.Controls;
 namespace PeldeNor.Home.Onboarding;
 
 /// <summary>
-/// Native chrome shown while onboarding is active: the step counter and the
-/// Skip action. A UserControl (not a Window) so the shell's own title bar stays
+/// Native chrome shown while onboarding is active: the step counter, the
+/// Skip action and the current step's view. A UserControl (not a Window) so the shell's own title bar stays
 /// visible and usable.
 /// </summary>
 public partial class OnboardingHostView : UserControl, INotifyPropertyChanged
@@ -23,6 +23,45 @@ public partial class OnboardingHostView : UserControl, INotifyPropertyChanged
         // change notification.
         DataContext = this;
         _coordinator.PropertyChanged += OnCoordinatorChanged;
+        ShowStep();
+    }
+
+    private void ShowStep()
+    {
+        if (!Dispatcher.CheckAccess())
+        {
+            Dispatcher.BeginInvoke(ShowStep);
+            return;
+        }
+        var key = Globe.ModifierTriggerOptionStore.SelectedOption.ShortDisplayName;
+        StepHost.Content = _coordinator.CurrentStep switch
+        {
+            OnboardingStep.Welcome => TextStep("onboard.s1.eyebrow", "onboard.s1.title", Localization.AppL10n.Tr("onboard.s1.subtitle"), "onboard.s1.next"),
+            OnboardingStep.PermissionMicrophone => new PermissionView(),
+            OnboardingStep.HotkeyDemo => new HotkeyView(),
+            OnboardingStep.FirstRecording => new FirstRecordingView(),
+            OnboardingStep.TextInsertion => TextStep("onboard.s5ask.eyebrow", "onboard.s5ask.title",
+                string.Format(Localization.AppL10n.Tr("onboard.s5ask.hint"), key) + "\n\n" +
+                string.Format(Localization.AppL10n.Tr("onboard.s5ask.placeholder_fmt"), key, key), "onboard.s5ask.next", withTryBox: true),
+            OnboardingStep.QuickEchoEntry => new QuickEchoEntryView(),
+            OnboardingStep.Completion => new CompletionView(),
+            _ => null,
+        };
+    }
+
+    /// <summary>A step that is only its texts and Next (Welcome, TextInsertion).</summary>
+    private UIElement TextStep(string eyebrowKey, string titleKey, string body, string nextKey, bool withTryBox = false)
+    {
+        var stack = new StackPanel { Margin = new Thickness(32), MaxWidth = 560 };
+        stack.Children.Add(new TextBlock { Text = Localization.AppL10n.Tr(eyebrowKey), Opacity = 0.7 });
+        stack.Children.Add(new TextBlock { Text = Localization.AppL10n.Tr(titleKey), FontSize = 24, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 8, 0, 8) });
+        stack.Children.Add(new TextBlock { Text = body, TextWrapping = TextWrapping.Wrap });
+        // The box gives the dictated or answered text a place to land.
+        if (withTryBox) stack.Children.Add(new TextBox { MinHeight = 80, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 16, 0, 0) });
+        var next = new Button { Content = Localization.AppL10n.Tr(nextKey), HorizontalAlignment = HorizontalAlignment.Left, Padding = new Thickness(16, 6, 16, 6), Margin = new Thickness(0, 16, 0, 0) };
+        next.Click += (_, _) => _coordinator.Next();
+        stack.Children.Add(next);
+        return stack;
     }
 
     public OnboardingStep CurrentStep => _coordinator.CurrentStep;
@@ -53,6 +92,7 @@ public partial class OnboardingHostView : UserControl, INotifyPropertyChanged
         {
             Raise(nameof(CurrentStep));
             Raise(nameof(StepCounter));
+            ShowStep();
         }
     }
 

@@ -310,7 +310,7 @@ public partial class OnboardingWebView : System.Windows.Controls.UserControl
             var r = doc.RootElement;
             string evt = r.TryGetProperty("event", out var evElem) ? (evElem.GetString() ?? "") : "";
             if (evt.Length == 0) return; // no event name → drop
-            var p = new System.Collections.Generic.Dictionary<string, object?>();
+            var p = new System.Collections.Generic.Dictionary<string, object>();
             foreach (var prop in r.EnumerateObject())
                 if (prop.Name != "event") p[prop.Name] = prop.Value.Clone(); // preserve the JSON value's own type
             // Set after copying page properties, so a page-supplied deviceId is overwritten.
