@@ -153,7 +153,7 @@ internal sealed class JsonHandler(Func<string, string> body) : HttpMessageHandle
         lock (Requests) Requests.Add(request.Method + " " + request.RequestUri!.PathAndQuery);
         return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
         {
-            Content = new StringContent(body(request.RequestUri!.AbsolutePath), Encoding.UTF8, "application/json"),
+            Content = new StringContent(body(request.RequestUri!.PathAndQuery), Encoding.UTF8, "application/json"),
         });
     }
 }
