@@ -1,0 +1,189 @@
+using PeldeNor.AppLifecycle;
+using PeldeNor.Audio;
+using PeldeNor.Dictation;
+using PeldeNor.Globe;
+using PeldeNor.TextInsert;
+using Xunit;
+
+namespace PeldeNor.Tests;
+
+/// <summary>A microphone of the test: each start feeds three 100 ms chunks of 16 kHz mono PCM.</summary>
+internal sealed class FeedingBackend : IAudioCaptureBackend
+{
+    public event Action<AudioPcmChunk>? OnChunk;
+    public int Starts, Stops;
+
+    public Task StartAsync()
+    {
+        Starts++;
+        for (var i = 0; i < 3; i++) OnChunk?.Invoke(new AudioPcmChunk(i * 100, new byte[3200], 1600));
+        return Task.CompletedTask;
+    }
+
+    public Task StopAsync()
+    {
+        Stops++;
+        return Task.CompletedTask;
+    }
+}
+
+/// <summary>An insert port of the test: records what would be typed and reports it on the bus as the adapter does.</summary>
+internal sealed class RecordingPort(RecordingLifecycleBus bus) : IRetryBubbleEffectPort
+{
+    public List<string> Calls { get; } = new();
+
+    public Task<InsertOutcome> InsertAsync(string text, string logicalTurnId, string attemptTurnId, string traceId)
+    {
+        Calls.Add($"insert {text} {logicalTurnId}/{attemptTurnId}");
+        bus.Emit(new TextInsertedEvent(new TextInsertedPayload(logicalTurnId, attemptTurnId, text.Length, "test", 0, traceId)));
+        return Task.FromResult(InsertOutcome.Inserted(text.Length));
+    }
+
+    public void CancelTurn(string turnId, string rootTurnId, string reason, long atMs) => Calls.Add($"cancel {rootTurnId} {reason}");
+
+    public void StopProducer(string logicalTurnId, string reason) => Calls.Add($"stop {logicalTurnId} {reason}");
+}
+
+public class DictationTests
+{
+    [Fact]
+    public async Task RecordingStartsAndStopsThroughTheController()
+    {
+        var bus = new RecordingLifecycleBus();
+        var events = new List<RecordingLifecycleEvent>();
+        using var _ = bus.Subscribe(events.Add);
+        var mic = new FeedingBackend();
+        using var controller = new LocalRecordingController(new AudioCaptureEngine(mic), bus, new LocalAsrFallback(), () => "token", null, null, "device");
+
+        await controller.ToggleRecordingAsync();
+        Assert.Equal(LocalRecordingController.RecordingState.Recording, controller.State);
+        await controller.ToggleRecordingAsync();
+        Assert.Equal(LocalRecordingController.RecordingState.Idle, controller.State);
+
+        Assert.Equal((1, 1), (mic.Starts, mic.Stops));
+        var started = Assert.Single(events.OfType<RecordingStartedEvent>()).Payload;
+        var stopped = Assert.Single(events.OfType<RecordingStoppedEvent>()).Payload;
+        Assert.Equal(started.RootTurnId, stopped.RootTurnId);
+        Assert.Equal(started.Generation, stopped.Generation);
+        Assert.IsType<VoiceClickEvent>(events[0]);
+    }
+
+    [Fact]
+    public async Task ScreenInsertReadyIsTypedIntoTheFocusedApp()
+    {
+        var bus = new RecordingLifecycleBus();
+        var port = new RecordingPort(bus);
+        var inserted = new List<TextInsertedPayload>();
+        using var _ = bus.Subscribe(e => { if (e is TextInsertedEvent t) inserted.Add(t.Payload); });
+        using (LormeTroAppDelegate.SubscribeScreenInsert(bus, port))
+        {
+            bus.Emit(new ScreenInsertReadyEvent(new ScreenInsertReadyPayload("root1", "turn1", "你好世界", 0, "trace")));
+            await Task.Delay(50);
+        }
+        bus.Emit(new ScreenInsertReadyEvent(new ScreenInsertReadyPayload("root2", "turn2", "不再插入", 0, "trace")));
+
+        Assert.Equal(new[] { "insert 你好世界 root1/turn1" }, port.Calls);
+        Assert.Equal(("root1", 4), (Assert.Single(inserted).LogicalTurnId, inserted[0].TextLen));
+    }
+
+    /// <summary>
+    /// RecordingMaxDurationCoordinator raises its countdown through the WPF dispatcher and cannot
+    /// load here; the countdown it feeds is shown through this model.
+    /// </summary>
+    [Fact]
+    public void CountdownTurnsUrgentInItsLastSeconds()
+    {
+        var calm = RecordingCountdownPresentationModel.FromSeconds(10);
+        Assert.False(calm.IsUrgent);
+        Assert.Equal(RecordingCountdownPresentationModel.NormalNumberColor, calm.NumberColorHex);
+        var urgent = RecordingCountdownPresentationModel.FromSeconds(3);
+        Assert.True(urgent.IsUrgent);
+        Assert.Equal(RecordingCountdownPresentationModel.UrgentStrokeColor, urgent.StrokeColorHex);
+        Assert.Equal("0", RecordingCountdownPresentationModel.FromSeconds(-2).NumberText);
+    }
+
+    [Fact]
+    public async Task BubbleInsertsGivesUpOrFallsBack()
+    {
+        var bus = new RecordingLifecycleBus();
+        var port = new RecordingPort(bus);
+        var vm = new PendingSubmitBubbleVM(port, bus);
+        vm.Start();
+        var fallbacks = new List<string>();
+        using var fallback = RetryBubbleLocalFallback.Register(root => { fallbacks.Add(root); return Task.FromResult(true); });
+
+        bus.Emit(new TextHeldEvent(new TextHeldPayload("L1", "A1", "留着的话", 0, "", null, "t")));
+        Assert.True(vm.Visible);
+        Assert.Equal("留着的话", vm.HeldText);
+        Assert.True(vm.IsSuppressActive);
+        vm.TapAuthorizeInsert();
+        await Task.Delay(20);
+        Assert.False(vm.Visible);
+        Assert.Equal("insert 留着的话 L1/A1", Assert.Single(port.Calls));
+
+        bus.Emit(new TextHeldEvent(new TextHeldPayload("L2", "A2", "不要了", 0, "", null, "t")));
+        vm.TapCancel();
+        Assert.False(vm.Visible);
+        Assert.Equal(new[] { "stop L2 user_cancel", "cancel L2 user_cancel" }, port.Calls.Skip(1));
+
+        // Audio without text goes to the local fallback, as does every held turn in offline mode.
+        bus.Emit(new PendingSubmitReturnedEvent(new PendingSubmitReturnedPayload("A3", "L3", 1, "network", 1, 0, "", "t")));
+        Assert.Null(vm.HeldText);
+        vm.TapAuthorizeInsert();
+        vm.ToggleOfflineMode(true);
+        bus.Emit(new TextHeldEvent(new TextHeldPayload("L4", "A4", "离线", 0, "", null, "t")));
+        await Task.Delay(20);
+        Assert.Equal(new[] { "L3", "L4" }, fallbacks);
+        Assert.False(vm.Visible);
+
+        // Another turn's insert does not close the bubble; its own does.
+        vm.ToggleOfflineMode(false);
+        bus.Emit(new TextHeldEvent(new TextHeldPayload("L5", "A5", "x", 0, "", null, "t")));
+        bus.Emit(new TextInsertedEvent(new TextInsertedPayload("other", "", 1, "", 0, "")));
+        Assert.True(vm.Visible);
+        bus.Emit(new TextInsertedEvent(new TextInsertedPayload("L5", "A5", 1, "", 0, "")));
+        Assert.False(vm.Visible);
+    }
+
+    [Fact]
+    public void InputDevicePickPrefersUsbThenWiredThenBluetooth()
+    {
+        var pick = AudioDeviceTransport.PickByTransportPriority(new[]
+        {
+            new AudioDeviceTransport.CaptureCandidate("bt", "耳机", AudioDeviceTransport.PriorityOf("BTHENUM Headset"), true),
+            new AudioDeviceTransport.CaptureCandidate("in", "Microphone Array", AudioDeviceTransport.PriorityOf("HDAUDIO Mic"), false),
+            new AudioDeviceTransport.CaptureCandidate("usb", "Desk Mic", AudioDeviceTransport.PriorityOf("USB Audio"), false),
+        });
+        Assert.Equal("usb", pick!.Id);
+        Assert.Null(AudioDeviceTransport.PickByTransportPriority(Array.Empty<AudioDeviceTransport.CaptureCandidate>()));
+    }
+
+    [Fact]
+    public void DictationTextFilterKeepsTheMarkedText()
+    {
+        Assert.Equal("正文", DictationTextFilter.ApplyFilter("前言【首】正文【尾】后记"));
+        Assert.Equal("你好", DictationTextFilter.ApplyFilter("  你好。 "));
+        Assert.Equal("好。", DictationTextFilter.ApplyFilter("好。。"));
+        Assert.Equal("", DictationTextFilter.ApplyFilter("   "));
+    }
+
+    [Fact]
+    public void ShippedVad2ConfigLoadsAndTargetFormatIsSixteenKilohertzMono()
+    {
+        var cfg = Vad2Config.LoadEmbedded();
+        Assert.Equal("v5_baseline", cfg.Name);
+        Assert.True(cfg.Chain.lookahead > 0);
+        Assert.Throws<InvalidOperationException>(() => Vad2Config.LoadFromJson("{\"name\":\"x\",\"chain_cfg\":{}}"));
+        Assert.True(AudioSampleBufferConverter.MatchesTarget(new NAudio.Wave.WaveFormat(16000, 16, 1)));
+        Assert.False(AudioSampleBufferConverter.MatchesTarget(new NAudio.Wave.WaveFormat(48000, 16, 2)));
+        Assert.Equal(AudioSampleBufferConverter.TargetChunkBytes, AudioSampleBufferConverter.TargetSamplesPerChunk * 2);
+    }
+
+    [Fact]
+    public void TriggerOptionFromStoredValue()
+    {
+        Assert.Same(ModifierTriggerOption.ControlLeft, ModifierTriggerOption.FromRawValue(" control_left "));
+        Assert.Same(ModifierTriggerOption.Default, ModifierTriggerOption.FromRawValue("alt_left"));
+        Assert.Same(ModifierTriggerOption.Default, ModifierTriggerOption.FromRawValue(null));
+    }
+}
