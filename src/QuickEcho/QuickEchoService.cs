@@ -128,7 +128,7 @@ public sealed class QuickEchoService
     {
         if (string.IsNullOrEmpty(text)) return text ?? "";
         var result = Regex.Replace(text, @"(\*\*|__)(.+?)\1", "$2", RegexOptions.Singleline);
-        return Regex.Replace(result, @"(?<![\w*])\*(?!\s)([^*\n]+?)(?<!\s)\*(?![\w*])", "$1");
+        return Regex.Replace(result, @"(?<!\*)\*(?!\s)([^*\n]+?)(?<!\s)\*(?!\*)", "$1");
     }
 
     private async Task<QuickEchoTextExecutionResult> ExecuteScheduleAsync(
