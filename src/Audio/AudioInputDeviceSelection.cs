@@ -106,20 +106,15 @@ namespace PeldeNor.Audio
         /// </summary>
         public static MMDevice Resolve(MMDeviceEnumerator enumerator, string selectedId)
         {
-            var active = enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active).ToList();
-            if (!string.IsNullOrEmpty(selectedId))
-            {
-                var chosen = active.FirstOrDefault(d => string.Equals(d.ID, selectedId, StringComparison.OrdinalIgnoreCase));
-                if (chosen != null) return chosen;
+            // Enumerate flags as default the endpoint the automatic pick chooses.
+            var devices = AudioInputDevices.Enumerate();
+            string? chosen = devices.FirstOrDefault(d => string.Equals(d.Id, selectedId, StringComparison.OrdinalIgnoreCase)).Id;
+            if (!string.IsNullOrEmpty(selectedId) && chosen is null)
                 Logger.Warn("audio_input_selection_stale fallback=auto");
-            }
-            string? defaultId = null;
-            try { defaultId = enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Console).ID; } catch { }
-            var pick = AudioDeviceTransport.PickByTransportPriority(active
-                .Select(d => new AudioDeviceTransport.CaptureCandidate(d.ID, d.FriendlyName, AudioDeviceTransport.PriorityOf(d), string.Equals(d.ID, defaultId, StringComparison.OrdinalIgnoreCase)))
-                .ToList());
-            return active.FirstOrDefault(d => d.ID == pick?.Id)
-                ?? throw new InvalidOperationException("no active capture device");
+            var id = chosen ?? devices.FirstOrDefault(d => d.IsDefault).Id;
+            return string.IsNullOrEmpty(id)
+                ? throw new InvalidOperationException("no active capture device")
+                : enumerator.GetDevice(id);
         }
     }
 }

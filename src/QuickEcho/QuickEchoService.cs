@@ -172,21 +172,20 @@ public sealed class QuickEchoService
     private void FileToNotes(QuickEchoSlotDefinition slot, string output)
     {
         if (!slot.StoreToNotes) return;
-        var title = output.Split('\n')[0].Trim();
-        if (title.Length > 24) title = title[..24];
+        // No title given: the notes view model titles the note from its first line.
         switch (slot.NotesBoardRaw)
         {
             case "inspiration":
-                _notes.AppendInspiration(output, title, "quick_echo");
+                _notes.AppendInspiration(output, sourceTag: "quick_echo");
                 break;
             case "translation":
-                _notes.AppendTranslation(output, title, "quick_echo");
+                _notes.AppendTranslation(output, sourceTag: "quick_echo");
                 break;
             case "todo":
-                _notes.AppendTodo(output, title, "quick_echo");
+                _notes.AppendTodo(output, sourceTag: "quick_echo");
                 break;
             default:
-                _notes.AppendNote(output, title, "quick_echo");
+                _notes.AppendNote(output, sourceTag: "quick_echo");
                 break;
         }
     }
