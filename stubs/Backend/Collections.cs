@@ -18,7 +18,6 @@ public sealed class Collection
         _log.Where(e => e.Seq > cursor)
             .GroupBy(e => e.Id)
             .Select(g => (Seq: g.Max(e => e.Seq), Id: g.Key))
-            .Where(e => e.Seq == _log.Last(l => l.Id == e.Id).Seq)
             .OrderBy(e => e.Seq)
             .Select(e => (e.Seq, _records[e.Id]));
 

@@ -28,7 +28,7 @@ public static class Prompts
 
     private const string InspirationPrompt = "把用户的灵感整理成一条笔记：第一行是标题，之后是要点。";
     private static readonly string BundleHash = Hash(Bundle.ToJsonString());
-    private const string RuntimeRevision = "1";
+    private const int RuntimeRevision = 1;
 
     public static JsonObject Check(string? clientHash)
     {
@@ -42,7 +42,7 @@ public static class Prompts
     {
         var body = new JsonObject
         {
-            ["revision"] = int.Parse(RuntimeRevision), ["updatedAtIso"] = "2026-01-01T00:00:00Z",
+            ["revision"] = RuntimeRevision, ["updatedAtIso"] = "2026-01-01T00:00:00Z",
             ["modelRuntime"] = new JsonObject
             {
                 ["endpoint"] = modelEndpoint, ["model"] = "standin-chat", ["modelAlias"] = "standin-chat",
