@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using PeldeNor.AppLifecycle;
 using PeldeNor.Audio;
 using PeldeNor.Dictation;
@@ -50,8 +51,15 @@ public class DictationTests
     public async Task RecordingStartsAndStopsThroughTheController()
     {
         var bus = new RecordingLifecycleBus();
-        var events = new List<RecordingLifecycleEvent>();
-        using var _ = bus.Subscribe(events.Add);
+        // The local fallback ends the turn from another thread after the stop: collect safely and
+        // read the list once that last event is in.
+        var events = new ConcurrentQueue<RecordingLifecycleEvent>();
+        var turnEnded = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var _ = bus.Subscribe(e =>
+        {
+            events.Enqueue(e);
+            if (e is TextInsertedEvent or ScreenInsertReadyEvent) turnEnded.TrySetResult();
+        });
         var mic = new FeedingBackend();
         using var controller = new LocalRecordingController(new AudioCaptureEngine(mic), bus, new LocalAsrFallback(), () => "token", null, null, "device");
 
@@ -60,12 +68,15 @@ public class DictationTests
         await controller.ToggleRecordingAsync();
         Assert.Equal(LocalRecordingController.RecordingState.Idle, controller.State);
 
+        await turnEnded.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        var seen = events.ToArray();
+
         Assert.Equal((1, 1), (mic.Starts, mic.Stops));
-        var started = Assert.Single(events.OfType<RecordingStartedEvent>()).Payload;
-        var stopped = Assert.Single(events.OfType<RecordingStoppedEvent>()).Payload;
+        var started = Assert.Single(seen.OfType<RecordingStartedEvent>()).Payload;
+        var stopped = Assert.Single(seen.OfType<RecordingStoppedEvent>()).Payload;
         Assert.Equal(started.RootTurnId, stopped.RootTurnId);
         Assert.Equal(started.Generation, stopped.Generation);
-        Assert.IsType<VoiceClickEvent>(events[0]);
+        Assert.IsType<VoiceClickEvent>(seen[0]);
     }
 
     [Fact]
