@@ -197,7 +197,10 @@ public static class LormeTroAppDelegate
             }
             catch (Exception ex)
             {
+                // The text did not reach the target app: it is held for the pending-submit bubble.
                 Logger.Error($"screen_insert_failed logical={p.LogicalTurnId} err={ex.Message}");
+                bus.Emit(new TextHeldEvent(new TextHeldPayload(p.LogicalTurnId, p.AttemptTurnId, p.Text,
+                    DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), FocusBundleId: "", FocusPid: null, p.TraceId ?? "")));
             }
         });
 
@@ -223,6 +226,12 @@ public static class LormeTroAppDelegate
             // The null check repeats the one above because the field is static and Shutdown can
             // clear it between the state read and the call.
             if (_recordingController != null) await _recordingController.ToggleRecordingAsync().ConfigureAwait(false);
+            return;
+        }
+        // After the suppress window, a tap puts the bubble's held text back at the cursor.
+        if (PendingSubmitBubbleVM.Shared.Visible)
+        {
+            PendingSubmitBubbleVM.Shared.TapAuthorizeInsert();
             return;
         }
 

@@ -83,6 +83,9 @@ public sealed class GlobeHotkeyHook : IDisposable
         {
             var msg = (int)wParam;
             var vk = Marshal.ReadInt32(lParam);
+            // Key-ups on the secure desktop (Win+L, Ctrl+Alt+Del) never reach the hook: on a
+            // key-down, keys that Windows reports as up are dropped so they cannot block a tap.
+            if (msg is WmKeyDown or WmSysKeyDown) _down.RemoveWhere(k => k != vk && GetAsyncKeyState(k) >= 0);
             var action = msg is WmKeyDown or WmSysKeyDown ? Handle(vk, true)
                 : msg is WmKeyUp or WmSysKeyUp ? Handle(vk, false)
                 : GlobeHotkeyAction.None;
@@ -127,6 +130,9 @@ public sealed class GlobeHotkeyHook : IDisposable
 
     [DllImport("user32.dll")]
     private static extern IntPtr CallNextHookEx(IntPtr hhk, int nCode, IntPtr wParam, IntPtr lParam);
+
+    [DllImport("user32.dll")]
+    private static extern short GetAsyncKeyState(int vKey);
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
     private static extern IntPtr GetModuleHandle(string? lpModuleName);

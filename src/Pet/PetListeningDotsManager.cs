@@ -29,6 +29,7 @@ public sealed class PetListeningDotsManager : IDisposable
         switch (state)
         {
             case PetState.Recording:
+            case PetState.Thinking:
                 Show($"state_{state.ToString().ToLowerInvariant()}");
                 break;
             case PetState.Celebrating:

@@ -144,7 +144,7 @@ public class TextInsertBridgeAdapter
             else
             {
                 // A failing clipboard paste propagates, and no TextInsertedEvent is emitted for
-                // it.
+                // it; the screen-insert subscriber then holds the text (TextHeldEvent).
                 throw;
             }
         }

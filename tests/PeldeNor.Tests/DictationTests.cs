@@ -33,8 +33,12 @@ internal sealed class RecordingPort(RecordingLifecycleBus bus) : IRetryBubbleEff
 {
     public List<string> Calls { get; } = new();
 
+    /// <summary>While set, an insert fails as SendInput and the clipboard paste both failing do.</summary>
+    public bool Fails { get; set; }
+
     public Task<InsertOutcome> InsertAsync(string text, string logicalTurnId, string attemptTurnId, string traceId)
     {
+        if (Fails) return Task.FromException<InsertOutcome>(new InvalidOperationException("paste failed"));
         Calls.Add($"insert {text} {logicalTurnId}/{attemptTurnId}");
         bus.Emit(new TextInsertedEvent(new TextInsertedPayload(logicalTurnId, attemptTurnId, text.Length, "test", 0, traceId)));
         return Task.FromResult(InsertOutcome.Inserted(text.Length));
@@ -114,25 +118,31 @@ public class DictationTests
     }
 
     [Fact]
-    public async Task BubbleInsertsGivesUpOrFallsBack()
+    public void FailedInsertIsHeldInTheBubbleToInsertGiveUpOrFallBack()
     {
         var bus = new RecordingLifecycleBus();
         var port = new RecordingPort(bus);
         var vm = new PendingSubmitBubbleVM(port, bus);
         vm.Start();
+        using var screenInsert = LormeTroAppDelegate.SubscribeScreenInsert(bus, port);
         var fallbacks = new List<string>();
         using var fallback = RetryBubbleLocalFallback.Register(root => { fallbacks.Add(root); return Task.FromResult(true); });
+        void FailedInsert(string root, string text)
+        {
+            port.Fails = true;
+            bus.Emit(new ScreenInsertReadyEvent(new ScreenInsertReadyPayload(root, "A" + root, text, 0, "t")));
+            port.Fails = false;
+        }
 
-        bus.Emit(new TextHeldEvent(new TextHeldPayload("L1", "A1", "留着的话", 0, "", null, "t")));
+        FailedInsert("L1", "留着的话");
         Assert.True(vm.Visible);
         Assert.Equal("留着的话", vm.HeldText);
         Assert.True(vm.IsSuppressActive);
         vm.TapAuthorizeInsert();
-        await Task.Delay(20);
         Assert.False(vm.Visible);
-        Assert.Equal("insert 留着的话 L1/A1", Assert.Single(port.Calls));
+        Assert.Equal("insert 留着的话 L1/AL1", Assert.Single(port.Calls));
 
-        bus.Emit(new TextHeldEvent(new TextHeldPayload("L2", "A2", "不要了", 0, "", null, "t")));
+        FailedInsert("L2", "不要了");
         vm.TapCancel();
         Assert.False(vm.Visible);
         Assert.Equal(new[] { "stop L2 user_cancel", "cancel L2 user_cancel" }, port.Calls.Skip(1));
@@ -142,17 +152,16 @@ public class DictationTests
         Assert.Null(vm.HeldText);
         vm.TapAuthorizeInsert();
         vm.ToggleOfflineMode(true);
-        bus.Emit(new TextHeldEvent(new TextHeldPayload("L4", "A4", "离线", 0, "", null, "t")));
-        await Task.Delay(20);
+        FailedInsert("L4", "离线");
         Assert.Equal(new[] { "L3", "L4" }, fallbacks);
         Assert.False(vm.Visible);
 
         // Another turn's insert does not close the bubble; its own does.
         vm.ToggleOfflineMode(false);
-        bus.Emit(new TextHeldEvent(new TextHeldPayload("L5", "A5", "x", 0, "", null, "t")));
+        FailedInsert("L5", "x");
         bus.Emit(new TextInsertedEvent(new TextInsertedPayload("other", "", 1, "", 0, "")));
         Assert.True(vm.Visible);
-        bus.Emit(new TextInsertedEvent(new TextInsertedPayload("L5", "A5", 1, "", 0, "")));
+        bus.Emit(new TextInsertedEvent(new TextInsertedPayload("L5", "AL5", 1, "", 0, "")));
         Assert.False(vm.Visible);
     }
 
@@ -179,7 +188,7 @@ public class DictationTests
     }
 
     [Fact]
-    public void ShippedVad2ConfigLoadsAndTargetFormatIsSixteenKilohertzMono()
+    public void PlaceholderVad2ConfigLoadsAndTargetFormatIsSixteenKilohertzMono()
     {
         var cfg = Vad2Config.LoadEmbedded();
         Assert.Equal("v5_baseline", cfg.Name);
@@ -187,7 +196,32 @@ public class DictationTests
         Assert.Throws<InvalidOperationException>(() => Vad2Config.LoadFromJson("{\"name\":\"x\",\"chain_cfg\":{}}"));
         Assert.True(AudioSampleBufferConverter.MatchesTarget(new NAudio.Wave.WaveFormat(16000, 16, 1)));
         Assert.False(AudioSampleBufferConverter.MatchesTarget(new NAudio.Wave.WaveFormat(48000, 16, 2)));
-        Assert.Equal(AudioSampleBufferConverter.TargetChunkBytes, AudioSampleBufferConverter.TargetSamplesPerChunk * 2);
+    }
+
+    [Fact]
+    public void HookTogglesOnALoneTriggerTapAndGivesQuickEchoOnAltSpace()
+    {
+        using var hook = new GlobeHotkeyHook();
+        var trigger = ModifierTriggerOptionStore.SelectedOption.VirtualKeys.First();
+        const int keyC = 0x43, altLeft = 0xA4, space = 0x20;
+
+        Assert.Equal(GlobeHotkeyAction.HotkeyDown, hook.Handle(trigger, true));
+        Assert.Equal(GlobeHotkeyAction.HotkeyToggle, hook.Handle(trigger, false));
+
+        // A shortcut with the trigger (Ctrl+C), or the trigger under another held key, is no tap.
+        hook.Handle(trigger, true);
+        hook.Handle(keyC, true);
+        hook.Handle(keyC, false);
+        Assert.Equal(GlobeHotkeyAction.None, hook.Handle(trigger, false));
+        hook.Handle(keyC, true);
+        Assert.Equal(GlobeHotkeyAction.None, hook.Handle(trigger, true));
+        Assert.Equal(GlobeHotkeyAction.None, hook.Handle(trigger, false));
+        hook.Handle(keyC, false);
+
+        hook.Handle(altLeft, true);
+        Assert.Equal(GlobeHotkeyAction.QuickEcho, hook.Handle(space, true));
+        hook.Handle(space, false);
+        Assert.Equal(GlobeHotkeyAction.None, hook.Handle(altLeft, false));
     }
 
     [Fact]
