@@ -63,8 +63,9 @@ namespace PeldeNor.Settings
 
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
-            // Creates a view model only when none was supplied from outside.
-            if (DataContext is null)
+            // Creates a view model only when none was supplied from outside; a context inherited
+            // from the host (the Home shell's tab switcher) is not one.
+            if (DataContext is not SettingsViewModel)
             {
                 var viewModel = new SettingsViewModel();
                 DataContext = viewModel;
