@@ -530,8 +530,11 @@ public partial class QuickEchoPanelView : UserControl
     private async Task InsertShortcutTextAndCloseAsync(string text)
     {
         // The text is cleared before the await and restored on zero length or on an exception, so
-        // a failed insert can be retried with the next hotkey or globe press.
+        // a failed insert can be retried with the next hotkey or globe press. The panel hands the
+        // foreground back to the user's window before typing and comes up again on a failure.
         _pendingShortcutInsertText = null;
+        var panelWindow = Window.GetWindow(this) as QuickEchoPanelWindow;
+        panelWindow?.HandBackForeground();
         try
         {
             // The tag is "qe_shortcut_" plus the first 8 hex characters of a new Guid, for example
@@ -545,6 +548,7 @@ public partial class QuickEchoPanelView : UserControl
             {
                 _pendingShortcutInsertText = text;
                 StatusText.Text = "上屏没成功，再按一次试试。";
+                panelWindow?.Show();
             }
         }
         catch (Exception ex)
@@ -552,6 +556,7 @@ public partial class QuickEchoPanelView : UserControl
             Logger.Warn("quick_echo_shortcut_insert_failed err=" + ex.Message);
             _pendingShortcutInsertText = text;
             StatusText.Text = "上屏没成功，再按一次试试。";
+            panelWindow?.Show();
         }
     }
 

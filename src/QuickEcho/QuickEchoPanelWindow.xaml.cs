@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Windows.Input;
 using PeldeNor.Pet;
 
@@ -16,6 +17,9 @@ namespace PeldeNor.QuickEcho
         /// than touching a closed window.
         /// </summary>
         private static QuickEchoPanelWindow? s_shared;
+
+        /// <summary>The window in front before the panel came up; a result is typed back into it.</summary>
+        private static System.IntPtr s_previousForeground;
 
         public QuickEchoPanelWindow()
         {
@@ -65,6 +69,7 @@ namespace PeldeNor.QuickEcho
             var wasMinimized = s_shared.WindowState == System.Windows.WindowState.Minimized;
             if (!wasVisible)
             {
+                s_previousForeground = GetForegroundWindow();
                 // Show must come before restoring and activating, since a never-shown window
                 // cannot take focus.
                 s_shared.Show();
@@ -136,6 +141,20 @@ namespace PeldeNor.QuickEcho
                 workArea.Top + ScreenMargin,
                 System.Math.Min(targetTop, workArea.Bottom - height - ScreenMargin));
         }
+
+        /// <summary>Brings the window the user was in to the front and hides the panel.</summary>
+        internal void HandBackForeground()
+        {
+            if (s_previousForeground != System.IntPtr.Zero) SetForegroundWindow(s_previousForeground);
+            Hide();
+        }
+
+        [DllImport("user32.dll")]
+        private static extern System.IntPtr GetForegroundWindow();
+
+        [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool SetForegroundWindow(System.IntPtr hWnd);
 
         /// <summary>桌宠顶边相对桌宠矩形底边的高度（设计尺度）。</summary>
         private const double PetTopOffset = 30;

@@ -145,7 +145,10 @@ public sealed class QuickEchoService
         foreach (var item in result.ScheduleBatchPayload?.Items ?? [])
             ApplySchedule(item.TerminalKind, item.CalendarCreatePayload, item.TodoCreatePayload, item.SourceClause, traceId + ":" + item.Id);
 
-        var output = result.UserFacingTitle + "\n" + result.UserFacingDetailText;
+        // A single item's detail already holds its title; a batch's detail has no title line.
+        var output = result.TerminalKind == QuickEchoScheduleTerminalKind.ScheduleBatchPlan
+            ? result.UserFacingTitle + "\n" + result.UserFacingDetailText
+            : result.UserFacingDetailText;
         return new QuickEchoTextExecutionResult(output.Trim(), slot.Label, prepared.Scene2PromptVersion, "schedule");
     }
 

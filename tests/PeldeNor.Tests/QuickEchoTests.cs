@@ -86,7 +86,7 @@ public class QuickEchoTests
         var model = new ToolCallingModel($"{{\"title\":\"项目评审\",\"startAtIso\":\"{start:yyyy-MM-ddTHH:mm:sszzz}\"}}");
         var executor = new QuickEchoDispatchScheduleExecutor(_api, new QuickEchoProviderTransport(new HttpClient(model)));
         var result = await Service(executor).ExecuteAsync(QuickEchoSlotId.ScheduleTodo, "明天下午三点项目评审", "");
-        Assert.StartsWith("项目评审", result.OutputText);
+        Assert.StartsWith("已加入日程。\n项目评审\n", result.OutputText);
         var ev = Assert.Single(_calendar.Events());
         Assert.Equal(("项目评审", start), (ev.Title, DateTimeOffset.Parse(ev.StartAtIso)));
         Assert.Single(_calendar.EventsOn(DateOnly.FromDateTime(start)));
