@@ -262,7 +262,8 @@ public sealed class AccountSyncCoordinator
             // belong to the same binding.
             if (NotesStore.BindGeneration != gen) return false;
             // UI-AF R-U7-004 codex [HIGH]: ship sourceTag + starred so direct account-save of
-            // an imported note keeps its source bucket and a starred-clear edit isn't dropped.
+            // an imported note keeps its source bucket and a starred-clear edit isn't dropped;
+            // completed is shipped for the same reason, so a toggled todo does not snap back.
             var record = new AccountNotesUpsertNotePayload(
                 NoteId: local.NoteId,
                 Kind: local.Kind,
@@ -272,7 +273,8 @@ public sealed class AccountSyncCoordinator
                 BodyMarkdown: local.BodyMarkdown,
                 PlainText: local.PlainText,
                 Attachments: Array.Empty<NoteAttachmentRefInput>(),
-                Starred: local.Starred);
+                Starred: local.Starred,
+                Completed: local.Completed);
             var request = new AccountNotesUpsertRequest(
                 Note: record,
                 ClientMutationId: StableMutationId("note", local.NoteId),
@@ -675,15 +677,15 @@ public sealed class AccountSyncCoordinator
         return ok;
     }
 
-    /// <summary>
-    /// Entity-id-derived deterministic mutation id. A stable prefix keeps logs/metrics groupable.
-    /// Matches UI-AF parity plan D6 (mutation_id = md5("<prefix>:<stable_id>")).
-    /// </summary>
     private static string EventOrigin(AccountCalendarEventRecord local) =>
         // The record carries no origin: manual edits are tagged "manual", every other local
         // write (the voice and Quick Echo paths) comes from Quick Echo.
         string.Equals(local.SourceTag, "manual", StringComparison.OrdinalIgnoreCase) ? "local_manual" : "quick_echo";
 
+    /// <summary>
+    /// Entity-id-derived deterministic mutation id. A stable prefix keeps logs/metrics groupable.
+    /// Matches UI-AF parity plan D6 (mutation_id = md5("<prefix>:<stable_id>")).
+    /// </summary>
     private static string StableMutationId(string prefix, string stableId)
     {
         using var md5 = System.Security.Cryptography.MD5.Create();

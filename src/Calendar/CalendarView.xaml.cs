@@ -152,6 +152,12 @@ public partial class CalendarView : UserControl
         EditorOverlay.Visibility = Visibility.Visible;
     }
 
+    /// <summary>The local toggle raises the store's change, which reloads the todo card.</summary>
+    private void TodoCheckBox_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is CheckBox { Tag: string todoId }) Store.Local.ToggleTodo(todoId);
+    }
+
     private void VoiceCtaButton_Click(object sender, RoutedEventArgs e)
     {
         QuickEchoPanelWindow.ShowShared();

@@ -39,4 +39,5 @@ public sealed record AccountNotesUpsertNotePayload(
     [property: JsonPropertyName("bodyMarkdown")] string BodyMarkdown,
     [property: JsonPropertyName("plainText")] string PlainText,
     [property: JsonPropertyName("attachments")] IReadOnlyList<NoteAttachmentRefInput> Attachments,
-    [property: JsonPropertyName("starred")] bool Starred);
+    [property: JsonPropertyName("starred")] bool Starred,
+    [property: JsonPropertyName("completed")] bool Completed);

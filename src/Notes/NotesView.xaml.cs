@@ -42,6 +42,8 @@ public partial class NotesView : UserControl
         // InitializeComponent.
         InitializeComponent();
         SearchPlaceholder.Text = AppL10n.Tr("notes.search.placeholder");
+        NewNotePlaceholder.Text = AppL10n.Tr("notes.windows.newPlaceholder");
+        NewNoteButton.Content = AppL10n.Tr("notes.windows.newButton");
         HeaderTitle.Text = AppL10n.Tr("notes.header");
         EditorTitleText.Text = AppL10n.Tr("notes.editor.edit");
         TitleLabelText.Text = AppL10n.Tr("notes.windows.titleLabel");
@@ -185,6 +187,29 @@ public partial class NotesView : UserControl
             ? Visibility.Visible
             : Visibility.Collapsed;
         RefreshList();
+    }
+
+    private void NewNoteBox_TextChanged(object sender, TextChangedEventArgs e)
+    {
+        NewNotePlaceholder.Visibility = string.IsNullOrEmpty(NewNoteBox.Text)
+            ? Visibility.Visible
+            : Visibility.Collapsed;
+    }
+
+    /// <summary>
+    /// A blank text adds nothing; otherwise the note is added as one written by hand ("local").
+    /// </summary>
+    private void NewNote_Click(object sender, RoutedEventArgs e)
+    {
+        if (string.IsNullOrWhiteSpace(NewNoteBox.Text))
+        {
+            return;
+        }
+
+        vm.AppendNote(NewNoteBox.Text.Trim(), sourceTag: "local");
+        NewNoteBox.Clear();
+        RefreshList();
+        UpdateFilterButtons();
     }
 
     /// <summary>

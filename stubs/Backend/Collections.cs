@@ -86,7 +86,7 @@ public sealed class Collection
             ["sourceTag"] = note["sourceTag"]?.DeepClone() ?? "", ["sourceBadge"] = existing?["sourceBadge"]?.DeepClone() ?? "",
             ["title"] = note["title"]?.DeepClone() ?? "", ["bodyMarkdown"] = note["bodyMarkdown"]?.DeepClone() ?? "",
             ["plainText"] = note["plainText"]?.DeepClone() ?? "", ["attachments"] = new JsonArray(),
-            ["starred"] = note["starred"]?.DeepClone() ?? false, ["completed"] = existing?["completed"]?.DeepClone() ?? false,
+            ["starred"] = note["starred"]?.DeepClone() ?? false, ["completed"] = note["completed"]?.DeepClone() ?? existing?["completed"]?.DeepClone() ?? false,
             ["archivedAtMs"] = null, ["questionText"] = "", ["answerText"] = "", ["dedupeKey"] = "",
             ["createdAtMs"] = existing?["createdAtMs"]?.DeepClone() ?? now, ["updatedAtMs"] = now, ["deletedAtMs"] = null,
             ["version"] = Version(existing) + 1,

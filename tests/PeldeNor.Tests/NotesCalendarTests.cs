@@ -41,6 +41,27 @@ public class NotesCalendarTests(BackendFixture backend)
     }
 
     [Fact]
+    public async Task ACompletedTodoStaysCompletedAfterItsPushAndOnASecondDevice()
+    {
+        var coordinator = new AccountSyncCoordinator(backend.Http, backend.BaseUrl, new AccountSessionStore(Path.Combine(TestEnvironment.TempDir(), "s.json")));
+        var phone = await AccountTests.RegisterAsync(backend, coordinator);
+        var store = coordinator.NotesStore;
+        var notes = new NotesViewModel(store);
+        var todo = notes.AppendTodo("交周报", "交周报");
+        await Until(() => store.PendingRecords().Count == 0);
+
+        notes.ToggleCompleted(todo.NoteId);
+        await Until(() => store.PendingRecords().Count == 0);
+        Assert.True(notes.Find(todo.NoteId)!.Completed);
+
+        var second = new AccountSyncCoordinator(backend.Http, backend.BaseUrl, new AccountSessionStore(Path.Combine(TestEnvironment.TempDir(), "s.json")));
+        var login = new LoginViewModel(second) { Phone = phone, Password = "secret123" };
+        Assert.True(await login.SubmitLoginAsync(), login.ErrorText);
+        await second.RefreshAllAsync();
+        Assert.True(Assert.Single(second.NotesStore.Snapshot(), n => n.NoteId == todo.NoteId).Completed);
+    }
+
+    [Fact]
     public void BoardFilterAndSearchOrder()
     {
         var dir = TestEnvironment.TempDir();
