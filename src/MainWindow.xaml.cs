@@ -31,6 +31,9 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        // The pet window is created first at start, which made it WPF's main window; the account,
+        // settings and update paths look for this window there.
+        Application.Current.MainWindow = this;
         // The HWND exists only after SourceInitialized; applying the title bar theme earlier would
         // find a zero handle and do nothing.
         SourceInitialized += (_, _) => ApplyTitleBarTheme(Util.GlobalThemeStore.Current == "light");

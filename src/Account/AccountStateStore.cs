@@ -167,6 +167,13 @@ public sealed class AccountStateStore : INotifyPropertyChanged
             {
                 throw;
             }
+            catch (AccountAuthApiException ex) when ((int)ex.StatusCode is 400 or 401 or 403)
+            {
+                // The server's auth answer rejected the refresh token: as terminal as an empty
+                // token, so the session is cleared with no retry.
+                ClearPersistedAuthState("登录态已过期，请重新登录", "ACCOUNT_SESSION_EXPIRED");
+                return;
+            }
             catch (Exception ex)
             {
                 lastError = ex;

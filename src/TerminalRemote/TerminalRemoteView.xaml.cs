@@ -54,7 +54,7 @@ public partial class TerminalRemoteView : UserControl
                 catch (Exception ex)
                 {
                     _navigated = false;
-                    StatusText.Text = "Terminal Remote: " + ex.Message;
+                    StatusText.Text = "远程终端页面加载失败：" + ex.Message;
                     StatusText.Visibility = Visibility.Visible;
                     Logger.Error("terminal_remote_webview_init_failed " + ex.Message);
                 }
@@ -62,12 +62,12 @@ public partial class TerminalRemoteView : UserControl
             case TerminalRemoteSidecar.StateKind.Failed:
                 WebView.Visibility = Visibility.Collapsed;
                 StatusText.Visibility = Visibility.Visible;
-                StatusText.Text = "Terminal Remote failed: " + sidecar.FailReason;
+                StatusText.Text = "远程终端启动失败：" + sidecar.FailReason;
                 _navigated = false;
                 break;
             default:
                 StatusText.Visibility = Visibility.Visible;
-                StatusText.Text = "Terminal Remote starting…";
+                StatusText.Text = "远程终端启动中…";
                 break;
         }
     }

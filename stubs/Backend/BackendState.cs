@@ -113,7 +113,7 @@ public sealed class BackendState(string latestVersion, string minVersion, int ac
         lock (_lock)
         {
             if (!TakeVerification(verificationToken, phone, "forgot_password_reset")) return Fail(400, "ACCOUNT_VERIFICATION_INVALID", "验证已失效，请重新获取验证码");
-            if (!_byPhone.TryGetValue(phone, out var account)) return Fail(404, "ACCOUNT_NOT_FOUND", "account not found");
+            if (!_byPhone.TryGetValue(phone, out var account)) return Fail(404, "ACCOUNT_FORGOT_PASSWORD_REGISTER_REQUIRED", "该手机号还未注册");
             if (!PolicyOk(newPassword)) return Fail(400, "ACCOUNT_PASSWORD_POLICY_INVALID", "password policy");
             account.Password = newPassword;
             // Every session of the account ends with the old password.

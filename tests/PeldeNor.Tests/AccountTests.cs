@@ -82,6 +82,26 @@ public class AccountTests(BackendFixture backend)
     }
 
     [Fact]
+    public async Task ARevokedRefreshTokenEndsTheRestoreSignedOut()
+    {
+        var (first, _, path) = NewApp();
+        var phone = await RegisterAsync(backend, first);
+        // A password reset on another device revokes every refresh token of the account.
+        var forgot = new LoginViewModel(NewApp().Coordinator) { Phone = phone };
+        Assert.True(await forgot.SendForgotPasswordCodeAsync(), forgot.ErrorText);
+        forgot.Code = backend.CodeFor(phone, "forgot_password_reset");
+        forgot.Password = forgot.ConfirmPassword = "another456";
+        Assert.True(await forgot.SubmitForgotPasswordAsync(), forgot.ErrorText);
+
+        var log = new PathLog();
+        var state = new AccountStateStore(new AccountSyncCoordinator(new HttpClient(log), backend.BaseUrl, new AccountSessionStore(path)));
+        await state.RestorePersistedSessionIfNeededAsync("test");
+        Assert.Equal(AccountStorePhase.SignedOut, state.Phase);
+        Assert.Equal("登录态已过期，请重新登录", state.LastErrorText);
+        Assert.Single(log.Paths, p => p.EndsWith("/auth/refresh"));
+    }
+
+    [Fact]
     public async Task AnExpiredOrRefusedAccessTokenIsRefreshed()
     {
         var (coordinator, _, path) = NewApp();
@@ -140,6 +160,18 @@ public class AccountTests(BackendFixture backend)
             var state = new AccountStateStore(new AccountSyncCoordinator(http, "http://127.0.0.1:9", session));
             Assert.Equal(expected, await state.PreflightQuotaAsync("test"));
         }
+    }
+}
+
+/// <summary>Sends requests on to the server and keeps their paths.</summary>
+internal sealed class PathLog() : DelegatingHandler(new HttpClientHandler())
+{
+    public List<string> Paths { get; } = new();
+
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+    {
+        lock (Paths) Paths.Add(request.RequestUri!.AbsolutePath);
+        return base.SendAsync(request, ct);
     }
 }
 
