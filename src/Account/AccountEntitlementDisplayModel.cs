@@ -335,7 +335,7 @@ public sealed class AccountEntitlementDisplayModel : IEquatable<AccountEntitleme
         if (parsed is not { } dto)
             return rawValue;
         var local = TimeZoneInfo.ConvertTime(dto, tz);
-        return local.LocalDateTime.ToString("g", CultureInfo.CurrentCulture);
+        return local.DateTime.ToString("g", CultureInfo.CurrentCulture);
     }
 
     private static DateTimeOffset? ParseIso(string rawValue) =>
