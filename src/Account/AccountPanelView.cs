@@ -30,6 +30,7 @@ public partial class AccountPanelView : UserControl
             // Unsubscribing on unload keeps the store from holding this view alive after it leaves
             // the tree.
             Unloaded += OnUnloaded;
+            Loaded += OnLoaded;
         }
 
         Refresh();
@@ -43,6 +44,14 @@ public partial class AccountPanelView : UserControl
         // dispatcher before it touches controls.
         if (Dispatcher.CheckAccess()) Refresh();
         else Dispatcher.Invoke(Refresh);
+    }
+
+    private void OnLoaded(object? sender, RoutedEventArgs e)
+    {
+        if (_accountState is null) return;
+        _accountState.PropertyChanged -= OnAccountStateChanged;
+        _accountState.PropertyChanged += OnAccountStateChanged;
+        Refresh();
     }
 
     private void OnUnloaded(object? sender, RoutedEventArgs e)
