@@ -163,7 +163,7 @@ public sealed class AccountStateStore : INotifyPropertyChanged
                 ClearError();
                 return;
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 throw;
             }
