@@ -291,8 +291,10 @@ namespace PeldeNor.Audio
             };
 
             ISampleProvider sampleProvider = _resampleSource.ToSampleProvider();
-            if (sourceFormat.Channels > 1)
+            if (sourceFormat.Channels == 2)
                 sampleProvider = sampleProvider.ToMono(0.5f, 0.5f);
+            else if (sourceFormat.Channels > 2)
+                sampleProvider = new ChannelAveragingSampleProvider(sampleProvider);
 
             _resampleChain = new WdlResamplingSampleProvider(
                 sampleProvider,
@@ -340,6 +342,42 @@ namespace PeldeNor.Audio
             if (e.Exception != null)
             {
                 Logger.Error($"audio_capture_recording_stopped_with_error err={e.Exception.Message}");
+            }
+        }
+
+        /// <summary>
+        /// Averages all channels of each frame into one mono sample.
+        /// </summary>
+        private sealed class ChannelAveragingSampleProvider : ISampleProvider
+        {
+            private readonly ISampleProvider _source;
+            private readonly int _channels;
+            private float[] _sourceBuffer = Array.Empty<float>();
+
+            public ChannelAveragingSampleProvider(ISampleProvider source)
+            {
+                _source = source;
+                _channels = source.WaveFormat.Channels;
+                WaveFormat = WaveFormat.CreateIeeeFloatWaveFormat(source.WaveFormat.SampleRate, 1);
+            }
+
+            public WaveFormat WaveFormat { get; }
+
+            public int Read(float[] buffer, int offset, int count)
+            {
+                var needed = count * _channels;
+                if (_sourceBuffer.Length < needed)
+                    _sourceBuffer = new float[needed];
+                var read = _source.Read(_sourceBuffer, 0, needed);
+                var frames = read / _channels;
+                for (int f = 0; f < frames; f++)
+                {
+                    float sum = 0f;
+                    for (int c = 0; c < _channels; c++)
+                        sum += _sourceBuffer[f * _channels + c];
+                    buffer[offset + f] = sum / _channels;
+                }
+                return frames;
             }
         }
     }
