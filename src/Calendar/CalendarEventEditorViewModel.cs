@@ -231,10 +231,10 @@ public sealed class CalendarEventEditorViewModel
 
     private static DateTime ParseIsoOrDefault(string? iso, DateTime fallback)
     {
-        // The local clock time is kept and the offset is dropped, which matches how ToIso writes
+        // The instant is converted to local clock time, which matches how ToIso writes
         // local times.
         return DateTimeOffset.TryParse(iso, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var parsed)
-            ? parsed.DateTime
+            ? parsed.LocalDateTime
             : fallback;
     }
 
