@@ -448,15 +448,15 @@ public sealed class CalendarLocalStore
 
     public AccountCalendarTodoRecord? ToggleTodo(string todoId)
     {
+        AccountCalendarTodoRecord? existing;
         lock (_lock)
         {
-            var existing = MergedTodos().FirstOrDefault(t => t.TodoId == todoId);
-            if (existing == null) return null;
-            // UpsertTodo takes the same lock again; this works because Monitor locks are
-            // re-entrant on one thread.
-            return UpsertTodo(existing.TodoId, existing.Title, existing.ContentText,
-                existing.TimeHintText, !existing.Completed, existing.SourceTag);
+            existing = MergedTodos().FirstOrDefault(t => t.TodoId == todoId);
         }
+        if (existing == null) return null;
+        // UpsertTodo is called outside the lock so its callbacks do not run while the lock is held.
+        return UpsertTodo(existing.TodoId, existing.Title, existing.ContentText,
+            existing.TimeHintText, !existing.Completed, existing.SourceTag);
     }
 
     public bool DeleteEvent(string eventId)
@@ -646,8 +646,21 @@ public sealed class CalendarLocalStore
                 var todos = JsonSerializer.Deserialize<List<AccountCalendarTodoRecord>>(File.ReadAllText(_legacyTodosPath), JsonOpts);
                 if (todos != null) foreach (var t in todos) _overlay.UpsertPendingTodo(t);
             }
+
+            if (File.Exists(_legacyEventsPath) || File.Exists(_legacyTodosPath))
+            {
+                Persist();
+                if (File.Exists(_snapshotPath))
+                {
+                    try { File.Delete(_legacyEventsPath!); } catch { }
+                    try { File.Delete(_legacyTodosPath!); } catch { }
+                }
+            }
         }
-        catch { }
+        catch
+        {
+            try { if (_snapshotPath != null && File.Exists(_snapshotPath)) File.Copy(_snapshotPath, _snapshotPath + ".bak", true); } catch { }
+        }
     }
 
     private void Persist()
