@@ -197,7 +197,7 @@ public static class CalendarRecurringRuleHelper
     {
         // Text that names a daily, monthly or yearly repeat is never treated as weekly, even if it
         // also mentions weekdays.
-        if (rawText.Contains("每天") || rawText.Contains("每月") || rawText.Contains("每年"))
+        if (rawText.Contains("每天") || rawText.Contains("每日") || rawText.Contains("每月") || rawText.Contains("每年"))
         {
             return null;
         }
@@ -313,12 +313,12 @@ public static class CalendarRecurringRuleHelper
 
         var interval = Math.Max(1, parts.Interval);
 
-        Func<DateTimeOffset, DateTimeOffset>? step = parts.Frequency.ToUpperInvariant() switch
+        Func<int, DateTimeOffset>? step = parts.Frequency.ToUpperInvariant() switch
         {
-            "DAILY" => d => d.AddDays(interval),
-            "WEEKLY" => d => d.AddDays(7 * interval),
-            "MONTHLY" => d => d.AddMonths(interval),
-            "YEARLY" => d => d.AddYears(interval),
+            "DAILY" => k => masterStart.AddDays((double)interval * k),
+            "WEEKLY" => k => masterStart.AddDays(7.0 * interval * k),
+            "MONTHLY" => k => masterStart.AddMonths(interval * k),
+            "YEARLY" => k => masterStart.AddYears(interval * k),
             _ => null,
         };
 
@@ -388,19 +388,22 @@ public static class CalendarRecurringRuleHelper
         var list = new List<(DateTimeOffset, DateTimeOffset)>();
         var current = masterStart;
         var iterations = 0;
+        var index = 0;
         // Starting at masterStart and stepping by a whole interval keeps every occurrence on the
         // series grid. Only occurrences that start in the window are kept.
         while (current < windowEnd && iterations < 800)
         {
             if (current >= windowStart)
+            {
                 list.Add((current, current + duration));
+                iterations++;
+            }
 
-            var next = step(current);
+            var next = step(++index);
             // Stops if stepping fails to move forward, so the loop can never spin without
             // progress.
             if (next <= current) break;
             current = next;
-            iterations++;
         }
 
         // Returns the master event when the window holds no occurrence, as in the weekly branch.
