@@ -75,14 +75,16 @@ public partial class CalendarView : UserControl
     {
         // The grid is built here rather than in the constructor because the first store
         // notification may come before the control is loaded.
+        Store.PropertyChanged -= HandleStorePropertyChanged;
+        Store.PropertyChanged += HandleStorePropertyChanged;
         RebuildMonthGrid();
         SyncAgendaEmptyState();
     }
 
     private void HandleUnloaded(object sender, RoutedEventArgs e)
     {
-        // After this, month changes no longer rebuild the grid until the control is constructed
-        // again, since Loaded does not re-subscribe.
+        // After this, month changes no longer rebuild the grid until the control is loaded
+        // again, since Loaded re-subscribes.
         Store.PropertyChanged -= HandleStorePropertyChanged;
     }
 
