@@ -629,7 +629,7 @@ public sealed class LocalRecordingController : IDisposable, IAsyncDisposable
 
     public void Dispose()
     {
-        DisposeAsyncCore();
+        Task.Run(DisposeAsyncCore).GetAwaiter().GetResult();
     }
 
     public async ValueTask DisposeAsync()
