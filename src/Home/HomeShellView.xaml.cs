@@ -91,7 +91,8 @@ namespace PeldeNor.Home
 
             // A settings request made before this view was loaded has no listener, so the pending
             // focus is checked here. The focus is not consumed here.
-            if (HomeNavigationCoordinator.Shared.PendingSettingsFocus is { } focus)
+            if (!(_accountState != null && _accountState.Phase != AccountStorePhase.SignedIn) &&
+                HomeNavigationCoordinator.Shared.PendingSettingsFocus is { } focus)
             {
                 _tabSwitcher.Switch(HomeTab.Settings);
             }
@@ -140,6 +141,7 @@ namespace PeldeNor.Home
 
         private void OnNavigationRequested(object? sender, HomeNavigationRequest request)
         {
+            if (_accountState != null && _accountState.Phase != AccountStorePhase.SignedIn) return;
             _tabSwitcher.Switch(request.TargetTab);
         }
 
