@@ -221,7 +221,7 @@ public sealed class OnboardingCoordinator : INotifyPropertyChanged
 
     private void MarkCompleted(OnboardingStep step)
     {
-        _completed.Add(step);
+        if (_completed.Add(step) && step == OnboardingStep.Completion) Raise(nameof(IsFinished));
         // The finish time is stamped only the first time Completion is marked. Later marks keep
         // the original time until Restart clears it.
         if (step == OnboardingStep.Completion && _completedAt is null)
