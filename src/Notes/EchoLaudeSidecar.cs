@@ -91,9 +91,9 @@ public sealed class EchoLaudeSidecar
             };
             proc.Exited += (_, _) =>
             {
-                // Reset all state so the next EnsureStartedAsync starts a new process, even if a
-                // port had been known.
-                lock (_lock) { _process = null; _port = -1; _startTask = null; }
+                // While this is still the current process, reset all state so the next
+                // EnsureStartedAsync starts a new process, even if a port had been known.
+                lock (_lock) { if (_process == proc) { _process = null; _port = -1; _startTask = null; } }
                 Logger.Warn("echolaude_sidecar_exit");
                 portTcs.TrySetResult(-1); // 子进程提前退出视为失败,解除等待
             };
@@ -115,7 +115,13 @@ public sealed class EchoLaudeSidecar
             {
                 // Only a positive port is stored; -1 from timeout or early exit clears the Task so
                 // the next call retries.
-                if (port > 0) _port = port; else _startTask = null; // 失败/超时 -> 下次 EnsureStartedAsync 重试
+                if (port > 0) _port = port; else { _startTask = null; if (_process == proc) _process = null; } // 失败/超时 -> 下次 EnsureStartedAsync 重试
+            }
+            if (port <= 0)
+            {
+                try { if (!proc.HasExited) proc.Kill(entireProcessTree: true); }
+                catch { /* best effort */ }
+                proc.Dispose();
             }
             if (port > 0)
                 Logger.Info($"echolaude_sidecar_ready port={port}");
