@@ -162,9 +162,11 @@ internal static class EcholaudeHost
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             StandardOutputEncoding = Encoding.UTF8,
+            StandardInputEncoding = new UTF8Encoding(false),
         };
 
         if (!proc.Start()) throw new InvalidOperationException("echolaude_spawn_failed");
+        var errTask = proc.StandardError.ReadToEndAsync();
         // The process is handed to the caller before the prompt is written, so it can be killed
         // even while stdin is still being written.
         onProcess(proc);
@@ -201,12 +203,12 @@ internal static class EcholaudeHost
         try { await Task.Run(() => proc.WaitForExit(3000)).ConfigureAwait(false); } catch { }
 
         var text = full.ToString();
-        // Stderr is read only when stdout produced nothing; with any stdout text, stderr is
+        // Stderr is reported only when stdout produced nothing; with any stdout text, stderr is
         // ignored.
         if (text.Length == 0)
         {
             string err = "";
-            try { err = await proc.StandardError.ReadToEndAsync().ConfigureAwait(false); } catch { }
+            try { err = await errTask.ConfigureAwait(false); } catch { }
             if (!string.IsNullOrWhiteSpace(err)) throw new InvalidOperationException("echolaude_cli_error: " + err.Trim());
         }
         return text;
