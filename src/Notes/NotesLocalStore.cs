@@ -424,17 +424,25 @@ public sealed class NotesLocalStore
     }
 
     /// <summary>Called after a successful push response — promotes the pending local
-    /// record into the synced base. Clears it from overlay-pending.</summary>
+    /// record into the synced base. Clears it from overlay-pending unless a newer local edit is pending.</summary>
     public void ConfirmServerUpsert(AccountNoteRecordView serverRecord)
     {
         lock (_lock)
         {
             var i = _synced.FindIndex(n => n.NoteId == serverRecord.NoteId);
             if (i >= 0) _synced[i] = serverRecord; else _synced.Add(serverRecord);
-            _overlay.RemovePending(NotesPendingOverlay.OverlayKey(serverRecord.NoteId, null));
+            RemovePendingIfConfirmed(serverRecord);
             PersistSnapshot();
         }
         RaiseChanged();
+    }
+
+    /// <summary>Drops the pending entry only when it is not newer than the confirmed server record.</summary>
+    private void RemovePendingIfConfirmed(AccountNoteRecordView serverRecord)
+    {
+        var pending = _overlay.Export().PendingLocal.Values.FirstOrDefault(p => p.NoteId == serverRecord.NoteId);
+        if (pending is null || pending.Version <= serverRecord.Version)
+            _overlay.RemovePending(NotesPendingOverlay.OverlayKey(serverRecord.NoteId, null));
     }
 
     /// <summary>Generation-guarded variant of <see cref="ConfirmServerUpsert"/> for workers.</summary>
@@ -445,7 +453,7 @@ public sealed class NotesLocalStore
             if (_bindGeneration != expectedGeneration) return false;
             var i = _synced.FindIndex(n => n.NoteId == serverRecord.NoteId);
             if (i >= 0) _synced[i] = serverRecord; else _synced.Add(serverRecord);
-            _overlay.RemovePending(NotesPendingOverlay.OverlayKey(serverRecord.NoteId, null));
+            RemovePendingIfConfirmed(serverRecord);
             PersistSnapshot();
         }
         RaiseChanged();
