@@ -358,7 +358,7 @@ public partial class NotesView : UserControl
         editingNote = record;
         draftBoard = record.PrimaryBoardId ?? (record.BoardIds.Count > 0 ? record.BoardIds[0] : NoteBoardId.Note);
         EditTitle.Text = record.Title;
-        EditBody.Text = record.BodyMarkdown;
+        EditBody.Text = !string.IsNullOrEmpty(record.BodyMarkdown) ? record.BodyMarkdown : record.PlainText;
         EditStar.IsChecked = record.Starred;
         var isTodo = record.Kind == NoteKind.Todo;
         EditBoardChipRow.Visibility = isTodo ? Visibility.Collapsed : Visibility.Visible;
