@@ -147,13 +147,12 @@ public sealed record QuickEchoClipboardAttachment(
     private static QuickEchoClipboardAttachment TextWithTruncation(string text)
     {
         // The limit is compared against UTF-8 bytes while head and tail are cut in UTF-16 chars.
-        // E.g. 10,000 Chinese chars take 30,000 bytes, so that text is cut even though 15,000 +
-        // 5,000 chars would keep all of it.
+        // Text that fits in head + tail chars is kept whole even when its bytes exceed the limit.
         const int maxChars = 20_000;
         const int headChars = 15_000;
         const int tailChars = 5_000;
         var byteCount = Encoding.UTF8.GetByteCount(text);
-        if (byteCount <= maxChars)
+        if (byteCount <= maxChars || text.Length <= headChars + tailChars)
         {
             return new QuickEchoClipboardAttachment(
                 Kind: QuickEchoClipboardAttachmentKind.Text,
@@ -164,8 +163,7 @@ public sealed record QuickEchoClipboardAttachment(
                 Host: null);
         }
 
-        // When text.Length is 20,000 chars or less, head and tail overlap and the omission marker
-        // sits between repeated content.
+        // Here text.Length exceeds head + tail chars, so head and tail do not overlap.
         var head = TakePrefixByChars(text, headChars);
         var tail = TakeSuffixByChars(text, tailChars);
         // The omitted count is bytes over the limit, not the bytes actually dropped: 25,000 bytes
