@@ -106,6 +106,7 @@ namespace PeldeNor.QuickEcho
         {
             // Loading is ignored while hidden, so a late request cannot reopen a dismissed panel.
             if (!IsPresented) return;
+            CancelCountdown();
             LoadingSlot = slot;
             SetState(QuickEchoPanelStateKind.Loading);
             StartLoadingTimeout(slot);
