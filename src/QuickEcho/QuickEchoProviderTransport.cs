@@ -110,8 +110,8 @@ public sealed class QuickEchoProviderTransport
             new() { ["role"] = "system", ["content"] = input.SystemPrompt },
             new() { ["role"] = "user", ["content"] = BuildUserContent(input.UserText, input.ClipboardImageDataUrl) }
         };
-        // History and tool messages are appended after the fresh system and user messages, so the
-        // current user turn always comes before earlier turns in the list.
+        // History holds the assistant's tool-call messages of this request, so they and then the
+        // tool replies follow the user message in the order the chat protocol pairs them.
         messages.AddRange(input.HistoryMessages);
         messages.AddRange(input.ToolMessages);
         var body = new Dictionary<string, object?>
@@ -265,7 +265,7 @@ public sealed class QuickEchoProviderTransport
         if (!root.TryGetProperty("choices", out var choices) || choices.GetArrayLength() == 0)
             return calls;
         var first = choices[0];
-        if (!first.TryGetProperty("message", out var message) || !message.TryGetProperty("tool_calls", out var toolCallsEl))
+        if (!first.TryGetProperty("message", out var message) || !message.TryGetProperty("tool_calls", out var toolCallsEl) || toolCallsEl.ValueKind != JsonValueKind.Array)
             return calls;
         // idx counts every entry, including skipped ones, so a generated id like "tool_3" matches
         // the entry's 1-based position in the array.
