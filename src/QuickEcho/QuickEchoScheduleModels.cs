@@ -32,7 +32,7 @@ public static class QuickEchoScheduleClockParser
     };
 
     private static readonly Regex ClockRegex = new(
-        "([零一二三四五六七八九十两0-9]{1,2})点(?:(半)|([零一二三四五六七八九十两0-9]{1,2})分?)?");
+        "([零一二三四五六七八九十两0-9]{1,3})点(?:(半)|([零一二三四五六七八九十两0-9]{1,3})分?)?");
 
     public static int? ParseChineseNumber(string token)
     {
@@ -66,8 +66,8 @@ public static class QuickEchoScheduleClockParser
             return tens * 10;
         }
 
-        // Handles "X十Y", for example "二十五" gives 25. The clock regex only ever passes tokens of
-        // one or two characters.
+        // Handles "X十Y", for example "二十五" gives 25. The clock regex passes tokens of up to
+        // three characters.
         if (trimmed.Length == 3 &&
             Digits.TryGetValue(trimmed[0], out var first) &&
             trimmed[1] == '十' &&
