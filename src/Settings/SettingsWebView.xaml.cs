@@ -32,6 +32,7 @@ public partial class SettingsWebView : UserControl
     }
 
     private string? _lastDownloadUrl;  // checkAppUpdate 写入 —— installUpdate 打开真实安装包链接
+    private string? _bridgeScriptId;
     private bool _initStarted;
 
     private async void StartInitOnce()
@@ -52,10 +53,10 @@ public partial class SettingsWebView : UserControl
             // This is registered before the bridge script and before Navigate, so every document,
             // reloads included, applies the theme snapshot before first paint.
             await core.AddScriptToExecuteOnDocumentCreatedAsync(ThemeBridge.DocumentStartScript());   // 先于首屏渲染消费快照主题
-            // Token, theme, device id and caps are baked into this script string once. A Reload
-            // re-runs the same captured values. Later changes reach the page only through
-            // echo-token-refreshed messages or RefreshCaps.
-            await core.AddScriptToExecuteOnDocumentCreatedAsync(BuildBridgeScript());
+            // Token, theme, device id and caps are baked into this script string when it is
+            // registered. otaRefreshAllSurfaces re-registers it with current values before reloading.
+            // Other changes reach the page only through echo-token-refreshed messages or RefreshCaps.
+            _bridgeScriptId = await core.AddScriptToExecuteOnDocumentCreatedAsync(BuildBridgeScript());
             core.WebMessageReceived += OnWebMessageReceived;
             ThemeBridge.Attach(WebView, this);
             StandardFontBridge.Attach(WebView, this);
@@ -89,6 +90,21 @@ public partial class SettingsWebView : UserControl
     /// literal.
     /// </summary>
     private static string JsString(string value) => JsonSerializer.Serialize(value ?? "");
+
+    private static string[] TrustedOrigins() => new[]
+    {
+        new Uri(SettingsUrl).GetLeftPart(UriPartial.Authority),
+        $"https://{SurfaceLoader.VirtualHost}".ToLowerInvariant(),
+    };
+
+    private static bool IsTrustedOrigin(string? source)
+    {
+        if (!Uri.TryCreate(source, UriKind.Absolute, out var u)) return false;
+        var origin = u.GetLeftPart(UriPartial.Authority);
+        foreach (var o in TrustedOrigins())
+            if (string.Equals(origin, o, StringComparison.OrdinalIgnoreCase)) return true;
+        return false;
+    }
 
     private static string BuildCapsJson()
     {
@@ -166,9 +182,11 @@ public partial class SettingsWebView : UserControl
         var deviceId = AppServices.Coordinator?.Device?.Id ?? "";
         var theme = GlobalThemeStore.Current;
         var initialCaps = BuildCapsJson();
+        var trustedOrigins = JsonSerializer.Serialize(TrustedOrigins());
         return $$"""
 
 (function(){
+  if ({{trustedOrigins}}.indexOf(window.location.origin) < 0) return;
   var pending = {}; var seq = 0;
   function call(method, args){
     return new Promise(function(resolve, reject){
@@ -229,6 +247,7 @@ public partial class SettingsWebView : UserControl
         // before that point, the error is only logged, and the page's promise for that call never
         // settles.
         var id = "";  // 空 id 表示调用方只需副作用不需 reply
+        if (!IsTrustedOrigin(e.Source)) return;
         try
         {
             using var doc = JsonDocument.Parse(e.TryGetWebMessageAsString());
@@ -394,8 +413,16 @@ public partial class SettingsWebView : UserControl
                 return (true, null, null);
 
             case "otaRefreshAllSurfaces":
-                WebView.CoreWebView2?.Reload();  // 整页刷新（用户按钮触发）
+            {
+                var core = WebView.CoreWebView2;
+                if (core != null)
+                {
+                    if (_bridgeScriptId != null) core.RemoveScriptToExecuteOnDocumentCreated(_bridgeScriptId);
+                    _bridgeScriptId = await core.AddScriptToExecuteOnDocumentCreatedAsync(BuildBridgeScript());
+                    core.Reload();  // 整页刷新（用户按钮触发）
+                }
                 return (true, null, null);
+            }
 
             case "openPaymentForm":
             {
