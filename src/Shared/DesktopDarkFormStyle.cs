@@ -228,8 +228,9 @@ public static class DesktopDarkFormStyle
     }
 
     /// <summary>
-    /// The ComboBox template shows content through a plain TextBlock rather than the TextBox
-    /// content host, and applies the same focus and disabled triggers.
+    /// The ComboBox template shows the selected item through a ContentPresenter rather than the
+    /// TextBox content host, opens its list in a popup, and applies the same focus and disabled
+    /// triggers.
     /// </summary>
     private static System.Windows.Controls.ControlTemplate CreateComboBoxTemplate()
     {
@@ -257,10 +258,39 @@ public static class DesktopDarkFormStyle
             
             <!-- Content area -->
             <Grid>
-                <TextBlock x:Name='contentPresenter'
-                           Foreground='{TemplateBinding Foreground}'
-                           Margin='4,0,0,0'
-                           VerticalAlignment='Center' />
+                <ToggleButton x:Name='toggle'
+                              Focusable='False'
+                              ClickMode='Press'
+                              IsChecked='{Binding IsDropDownOpen, Mode=TwoWay, RelativeSource={RelativeSource TemplatedParent}}'>
+                    <ToggleButton.Template>
+                        <ControlTemplate TargetType='ToggleButton'>
+                            <Border Background='Transparent' />
+                        </ControlTemplate>
+                    </ToggleButton.Template>
+                </ToggleButton>
+                <ContentPresenter x:Name='contentPresenter'
+                                  Content='{TemplateBinding SelectionBoxItem}'
+                                  ContentTemplate='{TemplateBinding SelectionBoxItemTemplate}'
+                                  ContentTemplateSelector='{TemplateBinding ItemTemplateSelector}'
+                                  TextElement.Foreground='{TemplateBinding Foreground}'
+                                  IsHitTestVisible='False'
+                                  Margin='4,0,0,0'
+                                  VerticalAlignment='Center' />
+                <Popup x:Name='PART_Popup'
+                       Placement='Bottom'
+                       AllowsTransparency='True'
+                       Focusable='False'
+                       IsOpen='{Binding IsDropDownOpen, Mode=TwoWay, RelativeSource={RelativeSource TemplatedParent}}'
+                       MinWidth='{Binding ActualWidth, ElementName=border}'
+                       MaxHeight='{TemplateBinding MaxDropDownHeight}'>
+                    <Border Background='{TemplateBinding Background}'
+                            BorderBrush='{TemplateBinding BorderBrush}'
+                            BorderThickness='1'>
+                        <ScrollViewer>
+                            <ItemsPresenter KeyboardNavigation.DirectionalNavigation='Contained' />
+                        </ScrollViewer>
+                    </Border>
+                </Popup>
             </Grid>
         </Border>
         
@@ -412,8 +442,8 @@ public static class DesktopDarkFormStyle
         {
             new Trigger
             {
-                // ComboBox focus swaps the same three brushes. The template's TextBlock follows
-                // Foreground through TemplateBinding.
+                // ComboBox focus swaps the same three brushes. The template's ContentPresenter
+                // follows Foreground through TemplateBinding.
                 Property = UIElement.IsFocusedProperty,
                 Value = true,
                 Setters =
