@@ -6,7 +6,8 @@ using System.Windows.Media;
 namespace PeldeNor.Shared;
 
 /// <summary>
-/// Status card rebuilt from scratch on any change to Title, StatusText, Granted or ActionTitle.
+/// Status card rebuilt from scratch on any change to Title, StatusText, Granted, ActionTitle or
+/// ActionCommand.
 /// </summary>
 public class DesktopPermissionStatusCard : UserControl
 {
@@ -39,15 +40,14 @@ public class DesktopPermissionStatusCard : UserControl
             new PropertyMetadata(null, OnPropertyChanged));
 
     /// <summary>
-    /// No change callback here: a new ActionCommand reaches the button only when another property
-    /// triggers a rebuild.
+    /// A new ActionCommand triggers a rebuild, so the button always carries the current command.
     /// </summary>
     public static readonly DependencyProperty ActionCommandProperty =
         DependencyProperty.Register(
             nameof(ActionCommand),
             typeof(ICommand),
             typeof(DesktopPermissionStatusCard),
-            new PropertyMetadata((PropertyChangedCallback?)null));
+            new PropertyMetadata(null, OnPropertyChanged));
 
     public string? Title
     {
