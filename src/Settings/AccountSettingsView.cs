@@ -39,6 +39,7 @@ public partial class AccountSettingsView : UserControl
             _accountState = AppServices.EnsureAccountState();
             _accountState.PropertyChanged += OnAccountStateChanged;
             Unloaded += OnUnloaded;
+            Loaded += OnLoaded;
         }
         RefreshState();
     }
@@ -131,6 +132,15 @@ public partial class AccountSettingsView : UserControl
             RefreshState();
         else
             Dispatcher.Invoke(RefreshState);
+    }
+
+    /// <summary>Loading again undoes OnUnloaded: the store handler and a running countdown resume.</summary>
+    private void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        _accountState.PropertyChanged -= OnAccountStateChanged;
+        _accountState.PropertyChanged += OnAccountStateChanged;
+        RefreshState();
+        StartCountdownTimerIfNeeded();
     }
 
     /// <summary>

@@ -16,6 +16,7 @@ internal static class StandardFontBridge
         StandardFontStore.Changed += onChanged;
         // Detaching on Unloaded keeps the static event from holding a dead WebView.
         owner.Unloaded += (_, _) => StandardFontStore.Changed -= onChanged;
+        owner.Loaded += (_, _) => { StandardFontStore.Changed -= onChanged; StandardFontStore.Changed += onChanged; };
         var core = web.CoreWebView2;
         // When the core is not ready yet, page loads get no initial font push; only later changes
         // reach the page.

@@ -71,6 +71,7 @@ namespace PeldeNor.Util
             };
             GlobalThemeStore.Changed += handler;
             owner.Unloaded += (_, _) => GlobalThemeStore.Changed -= handler;
+            owner.Loaded += (_, _) => { GlobalThemeStore.Changed -= handler; GlobalThemeStore.Changed += handler; };
 
             var core = web.CoreWebView2;
             if (core != null)
