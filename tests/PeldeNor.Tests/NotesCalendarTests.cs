@@ -38,6 +38,13 @@ public class NotesCalendarTests(BackendFixture backend)
         Assert.Empty(after.Upserts);
         Assert.Equal(note.NoteId, Assert.Single(after.Deletes).NoteId);
         Assert.Empty(notes.VisibleItems());
+
+        // The answer to an older push keeps a newer edit pending, so that edit is pushed next.
+        var local = new NotesLocalStore(Path.Combine(TestEnvironment.TempDir(), "notes.json"));
+        var draft = local.Upsert(null, NoteKind.Memo, new[] { NoteBoardId.Note }, "周会", "初稿");
+        local.Upsert(draft.NoteId, NoteKind.Memo, new[] { NoteBoardId.Note }, "周会", "定稿");
+        Assert.True(local.TryConfirmServerUpsert(draft, local.BindGeneration));
+        Assert.Equal("定稿", Assert.Single(local.PendingRecords()).BodyMarkdown);
     }
 
     [Fact]
@@ -106,6 +113,20 @@ public class NotesCalendarTests(BackendFixture backend)
         Assert.False(store.ToggleTodo(todo.TodoId)!.Completed);
         Assert.True(store.DeleteTodo(todo.TodoId));
         Assert.Empty(store.Todos());
+
+        // An event stored in UTC keeps its instant when the editor saves it unchanged.
+        var imported = store.UpsertEvent(null, "导入", "", "2026-12-15T06:00:00Z", "2026-12-15T07:00:00Z");
+        var resaved = CalendarEventEditorViewModel.ForExisting(imported).Save(store);
+        Assert.Equal(DateTimeOffset.Parse(imported.StartAtIso), DateTimeOffset.Parse(resaved.StartAtIso));
+
+        // Records of the old per-kind files go to the first account bound, not to every account.
+        var baseDir = TestEnvironment.TempDir();
+        File.WriteAllText(Path.Combine(baseDir, "calendar-events.json"), JsonSerializer.Serialize(new[] { imported }));
+        var scoped = new CalendarLocalStore(null, baseDir);
+        scoped.Bind("a");
+        Assert.Single(scoped.Events());
+        scoped.Bind("b");
+        Assert.Empty(scoped.Events());
     }
 
     [Fact]
@@ -119,6 +140,11 @@ public class NotesCalendarTests(BackendFixture backend)
         var daily = CalendarRecurringRuleHelper.ExpandOccurrences("FREQ=DAILY;INTERVAL=10", null, start, start.AddHours(1), windowStart, windowEnd);
         Assert.Equal(new[] { 7, 17, 27 }, daily.Select(o => o.Start.Day));
         Assert.All(daily, o => Assert.Equal(TimeSpan.FromHours(1), o.End - o.Start));
+        // A series from years back still reaches the window, and a month-end series keeps its day.
+        var yearsBack = start.AddYears(-3);
+        Assert.Equal(31, CalendarRecurringRuleHelper.ExpandOccurrences("FREQ=DAILY", null, yearsBack, yearsBack.AddHours(1), windowStart, windowEnd).Count);
+        var monthEnd = new DateTimeOffset(2026, 1, 31, 9, 0, 0, TimeSpan.FromHours(8));
+        Assert.Equal(31, Assert.Single(CalendarRecurringRuleHelper.ExpandOccurrences("FREQ=MONTHLY", null, monthEnd, monthEnd.AddHours(1), windowStart, windowEnd)).Start.Day);
     }
 
     [Fact]

@@ -31,6 +31,7 @@ public class QuickEchoRulesTests(BackendFixture backend)
     {
         Assert.Equal(new QuickEchoClockMention(15, 30, true), QuickEchoScheduleClockParser.ExtractClockMention("下午三点半开会"));
         Assert.Equal(new QuickEchoClockMention(9, 15, false), QuickEchoScheduleClockParser.ExtractClockMention("9点15分出发"));
+        Assert.Equal(new QuickEchoClockMention(23, 45, false), QuickEchoScheduleClockParser.ExtractClockMention("二十三点四十五分提醒我"));
         Assert.Equal(new QuickEchoClockMention(0, 0, true), QuickEchoScheduleClockParser.ExtractClockMention("凌晨十二点"));
         Assert.Equal(25, QuickEchoScheduleClockParser.ParseChineseNumber("二十五"));
         Assert.Null(QuickEchoScheduleClockParser.ExtractClockMention("找时间聊聊"));
