@@ -39,7 +39,7 @@ public sealed class AccountSyncCoordinator
     private readonly NotesApiClient _notesApi;
     private readonly CalendarApiClient _calendarApi;
 
-    // Serializes single-flight token refresh: concurrent callers share one task. LOCAL-2.
+    // Serializes single-flight token refresh: concurrent callers share one task.
     private readonly object _refreshLock = new();
     /// <summary>
     /// Null when no refresh is running; set only while a refresh task is still pending, and cleared
@@ -54,7 +54,7 @@ public sealed class AccountSyncCoordinator
     private readonly Func<TimeSpan, CancellationToken, Task> _proactiveDelay;
     private CancellationTokenSource? _proactiveCts;
 
-    // Concurrency guard for parallel submit dedupe (codex round-10 MED).
+    // Concurrency guard for parallel submit dedupe.
     // Store callbacks, the login path and explicit Submit{Event,Todo,Note}UpsertAsync
     // callers can race each other. Concurrent callers would duplicate the POST and may
     // produce conflict floods when the server returns LWW versions out of order. Here we
@@ -94,20 +94,20 @@ public sealed class AccountSyncCoordinator
         // Callbacks carry (record, generation at create time). The fire-and-forget
         // Submit*UpsertAsync passes that generation through so a delayed task that
         // started before a rebind cannot POST a stale write or overwrite the new-account
-        // store with a stale server response. See UI-AF R-U8-109/110/111 + codex [HIGH].
+        // store with a stale server response.
         CalendarStore.OnEventUpserted = (local, gen) =>
             FireAndForget(SubmitEventUpsertAsync(local, ct: default, writeGeneration: gen));
         CalendarStore.OnTodoUpserted = (local, gen) =>
             FireAndForget(SubmitTodoUpsertAsync(local, ct: default, writeGeneration: gen));
 
         // Calendar local delete → push DELETE so remote doesn't LWW-resurrect on the next
-        // refresh (codex round-5 [HIGH]). Entries that never reached the server are
+        // refresh. Entries that never reached the server are
         // confirmed locally without a network round-trip.
         CalendarStore.OnCalendarDeleted = () =>
             FireAndForget(SubmitCalendarDeletesAsync());
 
         // Notes: push upserts and DELETEs for account edits so the note doesn't resurrect
-        // remotely on next refresh (codex round-6 R-U7-005).
+        // remotely on next refresh.
         NotesStore.OnNoteUpserted = (local, gen) =>
             FireAndForget(SubmitNoteUpsertAsync(local, ct: default, writeGeneration: gen));
         NotesStore.OnNoteDeleted = () =>
@@ -123,14 +123,14 @@ public sealed class AccountSyncCoordinator
     // Whether this coordinator instance has performed at least one rebind. Gates the
     // "no change → skip" check so the initial bind (which happens to match the
     // null-bound state of a fresh store) still fires the first bind.
-    // Without this flag, the round-9 [HIGH] same-account skip would prevent the
+    // Without this flag, the same-account skip would prevent the
     // first-time hydration on Windows. Windows stores default to null until bound.
     private bool _hasBoundOnce;
 
     private void HandleSessionChanged()
     {
         // Always (re)schedule the proactive refresh on every session change — token TTL can
-        // change without an account switch (LOCAL-2). Schedule first so the cancel/reschedule
+        // change without an account switch. Schedule first so the cancel/reschedule
         // pairing is independent of the rebind path's same-account skip.
         ScheduleProactiveRefresh();
 
@@ -149,7 +149,7 @@ public sealed class AccountSyncCoordinator
         // (record, gen) is from the old store. Bind() bumps the generation and the stale-task
         // guard rejects the response, but only if we remove the in-flight marker so the new
         // account's own (record, gen) can re-submit fresh rather than be deduped against the
-        // old one (codex round-14 HIGH).
+        // old one.
         lock (_inFlightLock) { _inFlight.Clear(); }
         // Calendar then notes; each Bind bumps that store's BindGeneration, which invalidates any
         // submit that captured the old generation.
@@ -167,7 +167,7 @@ public sealed class AccountSyncCoordinator
             var expiresAt = Session.AccessExpiresAtMs;
             if (expiresAt <= 0) return; // no valid access expiry known → wait for the
                                        // on-demand 401 path; firing on a fake budget
-                                       // would burn refresh-token rotations (codex round-6 LOW)
+                                       // would burn refresh-token rotations
             var nowMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             // Integer division truncates: 3599999 ms left gives 3599 s. An already-expired token
             // gives a negative TTL, which the 30 s floor below absorbs.
@@ -181,7 +181,7 @@ public sealed class AccountSyncCoordinator
 
     /// <summary>
     /// Compute the proactive-refresh delay (seconds) given the access token's remaining
-    /// TTL — internal so a unit test can pin the short-TTL edge case (codex round-7 LOW).
+    /// TTL — internal so a unit test can pin the short-TTL edge case.
     /// </summary>
     internal static long ComputeProactiveDelaySeconds(long ttlSeconds)
     {
@@ -205,7 +205,7 @@ public sealed class AccountSyncCoordinator
         }
         // Hard guard at fire time: a session-rotating trigger racing us into the delay
         // is sufficient to fire the callback after cancel landed. Re-check signed-in AND
-        // that THIS cts was not cancelled before issuing the refresh (codex round-15 [MEDIUM]).
+        // that THIS cts was not cancelled before issuing the refresh.
         if (cts.IsCancellationRequested || !Session.IsSignedIn) return;
         try
         {
@@ -238,7 +238,7 @@ public sealed class AccountSyncCoordinator
     /// Submit gates on (1) signed-in state, (2) the captured generation still matching
     /// NotesStore.BindGeneration (rebind seals stale completions), and (3) in-flight dedupe for the
     /// (gen, note_id) so the OnNoteUpserted fire-and-forget path can't POST twice while a prior call
-    /// is still awaiting (codex round-4 [HIGH] + round-10 [MEDIUM]).
+    /// is still awaiting.
     /// </summary>
     public async Task<bool> SubmitNoteUpsertAsync(
         AccountNoteRecordView local, CancellationToken ct = default, int? writeGeneration = null)
@@ -250,7 +250,7 @@ public sealed class AccountSyncCoordinator
         var inflightKey = gen + ":note:" + local.NoteId;
         // A false here means another caller is already posting this entity; the record stays
         // pending in the store for a later sweep.
-        if (!TryBeginInFlight(inflightKey)) return false; // dedupe parallel callers (round-10)
+        if (!TryBeginInFlight(inflightKey)) return false; // dedupe parallel callers
         try
         {
             await EnsureFreshTokenAsync(ct).ConfigureAwait(false);
@@ -261,7 +261,7 @@ public sealed class AccountSyncCoordinator
             // Re-checked right before building the request so the token read and the POST both
             // belong to the same binding.
             if (NotesStore.BindGeneration != gen) return false;
-            // UI-AF R-U7-004 codex [HIGH]: ship sourceTag + starred so direct account-save of
+            // Ship sourceTag + starred so direct account-save of
             // an imported note keeps its source bucket and a starred-clear edit isn't dropped;
             // completed is shipped for the same reason, so a toggled todo does not snap back.
             var record = new AccountNotesUpsertNotePayload(
@@ -349,7 +349,7 @@ public sealed class AccountSyncCoordinator
     /// Push a single local todo edit to the account server. Returns false (so the caller keeps
     /// it pending) when signed out, when a rebind happened meanwhile, or when the server
     /// rejects the write (e.g. LWW conflict). Accepts `writeGeneration` to gate on
-    /// stale-completion-after-rebind (UI-AF R-U8-110).
+    /// stale-completion-after-rebind.
     /// </summary>
     public async Task<bool> SubmitTodoUpsertAsync(
         AccountCalendarTodoRecord local, CancellationToken ct = default, int? writeGeneration = null)
@@ -402,7 +402,7 @@ public sealed class AccountSyncCoordinator
         // Refresh comes before the pending sweep so local pending records are pushed after the
         // server state has been pulled in.
         await RefreshAllAsync(ct).ConfigureAwait(false);
-        // UI-AF Phase 4: migration sweep after login. SubmitAllPendingAsync walks the pending
+        // Migration sweep after login. SubmitAllPendingAsync walks the pending
         // upserts and deletes of both stores and POSTs them; the server ingest is idempotent
         // so records the remote already has get the same "ok/unchanged" response.
         await SubmitAllPendingAsync(ct).ConfigureAwait(false);
@@ -450,8 +450,8 @@ public sealed class AccountSyncCoordinator
         return RefreshTokenSingleFlightAsync(force: true, ct);
     }
 
-    // Single-flight async refresh: only one underlying HTTP roundtrip runs at a time. See LOCAL-2.
-    // `force` (UI-AF R-U1-002): when true, bypasses the "access token present → return current"
+    // Single-flight async refresh: only one underlying HTTP roundtrip runs at a time.
+    // `force`: when true, bypasses the "access token present → return current"
     // early-return. Callers that observed a 401 with a non-null token MUST pass `force = true`
     // so a refresh-after-401 actually fires (FetchAccountSnapshotAsync relies on this).
     private Task<string?> RefreshTokenSingleFlightAsync(bool force, CancellationToken ct)
@@ -498,7 +498,7 @@ public sealed class AccountSyncCoordinator
         }
     }
 
-    // UI-AF R-U1-002, R-U1-003: profile reads go through AccountProfileApiClient which
+    // Profile reads go through AccountProfileApiClient which
     // exposes accountCode / httpStatus on a typed exception. The refresh-on-401 path calls
     // ForceRefreshTokenAsync so a real 401 actually triggers the bearer-rotation hop.
     public async Task<AccountProfileSnapshot?> FetchAccountSnapshotAsync(CancellationToken ct = default)
@@ -527,7 +527,7 @@ public sealed class AccountSyncCoordinator
 
     /// <summary>
     /// Refresh both notes and calendar local stores against the server (online authoritative).
-    /// Safe to call when signed out → no-ops. LOCAL-2.
+    /// Safe to call when signed out → no-ops.
     /// </summary>
     public async Task RefreshAllAsync(CancellationToken ct = default)
     {
@@ -557,14 +557,14 @@ public sealed class AccountSyncCoordinator
     /// <summary>
     /// Submit all locally-pending upserts and deletes for every entity type. Returns the count
     /// of records confirmed locally. Each drained submit captures the current BindGeneration
-    /// and passes it through so stale completions can no-op. See UI-AF GPT-critic [CRITICAL].
+    /// and passes it through so stale completions can no-op.
     /// </summary>
     public async Task<int> SubmitAllPendingAsync(CancellationToken ct = default)
     {
         if (!Session.IsSignedIn) return 0;
         await EnsureFreshTokenAsync(ct).ConfigureAwait(false);
 
-        // UI-AF Phase 2 R-U7 codex [HIGH]: capture notes BindGeneration before upserts
+        // Capture notes BindGeneration before upserts
         var notesGen = NotesStore.BindGeneration;
         var calGen = CalendarStore.BindGeneration;
         int ok = 0;
@@ -575,7 +575,7 @@ public sealed class AccountSyncCoordinator
         foreach (var td in CalendarStore.PendingTodos())
             if (await SubmitTodoUpsertAsync(td, ct, writeGeneration: calGen).ConfigureAwait(false)) ok++;
         // Flush locally-deleted tombstones so e.g. a todo removed from the list doesn't
-        // reappear. Generation-gated (codex round-4 [HIGH]).
+        // reappear. Generation-gated.
         ok += await SubmitNoteDeletesAsync(ct).ConfigureAwait(false);
         ok += await SubmitCalendarDeletesAsync(ct).ConfigureAwait(false);
         return ok;
@@ -585,7 +585,7 @@ public sealed class AccountSyncCoordinator
     /// LWW-resurrect on the next refresh, then confirm them locally. No-op when signed out.
     /// Generation-gated: if a rebind happened during the token await or between calls,
     /// stop so the old account's tombstones don't push to the new account and confirms
-    /// don't apply to the new store (codex round-4 [HIGH]).
+    /// don't apply to the new store.
     public async Task<int> SubmitCalendarDeletesAsync(CancellationToken ct = default)
     {
         if (!Session.IsSignedIn) return 0;
@@ -597,8 +597,7 @@ public sealed class AccountSyncCoordinator
             // Checked on every iteration because each delete awaits and a rebind can land between
             // items.
             if (CalendarStore.BindGeneration != gen) break;
-            // Hydration tombstones (synced_version=null) never reached the server; drop directly
-            // (codex round-5 [LOW]).
+            // Hydration tombstones (synced_version=null) never reached the server; drop directly.
             if (syncedVersion is null)
             {
                 // Confirmed with no network call; the delete counts toward the result.
@@ -643,7 +642,7 @@ public sealed class AccountSyncCoordinator
 
     /// Push pending local note deletes to the account server so they don't
     /// LWW-resurrect on the next NotesSync refresh, then confirm them locally. Mirrors
-    /// SubmitCalendarDeletesAsync (codex round-6 R-U7-005).
+    /// SubmitCalendarDeletesAsync.
     public async Task<int> SubmitNoteDeletesAsync(CancellationToken ct = default)
     {
         if (!Session.IsSignedIn) return 0;
@@ -684,7 +683,7 @@ public sealed class AccountSyncCoordinator
 
     /// <summary>
     /// Entity-id-derived deterministic mutation id. A stable prefix keeps logs/metrics groupable.
-    /// Matches UI-AF parity plan D6 (mutation_id = md5("<prefix>:<stable_id>")).
+    /// mutation_id = md5("<prefix>:<stable_id>").
     /// </summary>
     private static string StableMutationId(string prefix, string stableId)
     {

@@ -14,7 +14,7 @@ using PeldeNor.Util;
 namespace PeldeNor.Calendar;
 
 /// <summary>
-/// 日历 Tab —— 完全走账号内嵌的本地存储模式（ADR-20260511095235）。
+/// 日历 Tab —— 完全走账号内嵌的本地存储模式。
 /// 4 个能力补完：
 ///   1) 数据真接 storage/account/<hash>/calendar-cache/calendar.json（不再假演示）。
 ///   2) 新建事件（"+ 新建" 按钮）

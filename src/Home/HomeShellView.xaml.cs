@@ -11,7 +11,7 @@ using PeldeNor.Util;
 namespace PeldeNor.Home
 {
     /// <summary>
-    /// PeldeNor M3b2c：Home 页——整屏 WebView + 左侧导航 + 登录门控遮罩。
+    /// PeldeNor Home 页——整屏 WebView + 左侧导航 + 登录门控遮罩。
     ///
     /// 对标 macOS `lormetro/HomeView.swift`。
     /// 登录前仅显示账户登录面板；登录后显示侧栏及 Calendar/Notes/Pet/Terminal/Settings 五个 Tab。
@@ -169,7 +169,7 @@ namespace PeldeNor.Home
             if (requiresOnboarding)
             {
                 // 未登录隐藏整条 Sidebar + 释放 270 列宽交正文，
-                // 让登录页独占版心居中（#130 重构「登录前独占页」）。
+                // 让登录页独占版心居中。
                 SidebarRail.Visibility = Visibility.Collapsed;
                 // Width 0 instead of only collapsing the border, otherwise the 270 column would
                 // still reserve empty space.

@@ -7,7 +7,7 @@ using System.IO.IsolatedStorage;
 namespace PeldeNor.Home
 {
     /// <summary>
-    /// Home Tab 互斥真相源（M-2 P0）。
+    /// Home Tab 互斥真相源。
     ///
     /// 本类只持有"当前 Tab"这一个标量——永远互斥，多个 Tab 不可能同时为选中状态。
     /// HomeShellView 只按 <see cref="CurrentTab"/> 机械地切换各页的 Visibility。

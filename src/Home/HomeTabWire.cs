@@ -3,7 +3,7 @@ using System;
 namespace PeldeNor.Home
 {
     /// <summary>
-    /// Home Tab 与诊断协议稳定名称的转换（P3）。
+    /// Home Tab 与诊断协议稳定名称的转换。
     ///
     /// macOS 原生把 <see cref="HomeTab"/> 以 RawValue(String) 记入日志；Swift 的 rawValue 与 Windows
     /// 的 <see cref="Enum.ToString"/> 目前恰好一致（小写后）。

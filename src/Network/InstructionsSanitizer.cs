@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace PeldeNor.Network;
 
 /// <summary>
-/// DEC-20260420-01 + W7 · instructions 字段私货过滤器。
+/// instructions 字段私货过滤器。
 ///
 /// 设计原则：
 ///   - 唯一 ingress 入口：instructions 发送前过此 method

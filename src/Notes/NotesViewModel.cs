@@ -11,7 +11,6 @@ namespace PeldeNor.Notes;
 ///   <item>Todo 勾选 → <c>Completed=true</c>，保留在 Todo 看板底部灰显</item>
 ///   <item>收藏 = <c>Starred=true</c>，筛选 <see cref="FilterBoard.Starred"/>。</item>
 /// </list>
-/// 详见 contracts.md §1.08 + HANDOFF_WINDOWS_PARITY_NOTES_BOTTOMNAV。
 /// </summary>
 public sealed class NotesViewModel
 {

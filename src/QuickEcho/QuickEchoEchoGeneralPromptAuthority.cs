@@ -1,6 +1,6 @@
 namespace PeldeNor.QuickEcho
 {
-    /// <summary>Quick Echo 在线 Prompt 来源凭证（R108）。</summary>
+    /// <summary>Quick Echo 在线 Prompt 来源凭证。</summary>
     public sealed record QuickEchoPromptSelection(string Text, string Version, string Source);
 
     /// <summary>回声助手通用 Prompt 权威收口。`text_prompts.windows_echo_general_qa` 优先。</summary>

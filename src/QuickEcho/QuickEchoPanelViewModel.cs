@@ -8,7 +8,7 @@ using PeldeNor.Util;
 namespace PeldeNor.QuickEcho
 {
     /// <summary>
-    /// P1-B QuickEcho 系统版本面板状态机（结构镜像 `QuickEchoMacPanelHost.swift` 的
+    /// QuickEcho 系统版本面板状态机（结构镜像 `QuickEchoMacPanelHost.swift` 的
     /// selection / loading / result / hidden 四态 + `QuickEchoPanelView.swift` 的 ClipboardPill）。
     /// 纯 ViewModel：不依赖任何 WPF UI 类型，自动隐藏倒计时注入式（`delay` / `post`）便于
     /// xUnit 直测，显示层（WPF `QuickEchoPanelWindow`）由 App 集成提交实例化。
@@ -119,7 +119,7 @@ namespace PeldeNor.QuickEcho
             // The timeout is cancelled before the state changes, so a late timeout callback cannot
             // replace this result with a failure.
             CancelLoadingTimeout();
-            // results 面板任一 turn 终态（完成或本地失败）都复位剪贴板 pill（无跨 turn 残留，§2.4）。
+            // results 面板任一 turn 终态（完成或本地失败）都复位剪贴板 pill（无跨 turn 残留）。
             ResetClipboardAttachment("turn_terminal");
             ResultBody = body;
             ResultFailure = failure;
@@ -164,7 +164,7 @@ namespace PeldeNor.QuickEcho
             ShowStreaming(body);
         }
 
-        /// <summary>收到 SSE schedule 事件（附带保活心跳）可见性保理（R123）：macOS
+        /// <summary>收到 SSE schedule 事件（附带保活心跳）可见性保理：macOS
         /// `noteLoadingPanelActivity()` 避免长保活窗口下 loading 卡片提前消失；Windows
         /// loading 保底超时是整局 VM 级计时，心跳到达时重算截止时间，键入提纯阶段
         /// （焦点已在用户 App）的长空窗不会把面板误判为死锁超时。非 loading 态 no-op。</summary>

@@ -5,9 +5,9 @@ using PeldeNor.Pet;
 namespace PeldeNor.QuickEcho
 {
     /// <summary>
-    /// 持久化共享 Quick Echo 面板窗口（R98 镜像 macOS `PersistentChatWindow` 单场景容器职责）。
+    /// 持久化共享 Quick Echo 面板窗口（镜像 macOS `PersistentChatWindow` 单场景容器职责）。
     /// WPF 窗口，默认隐藏，按需创建并复用单一实例。
-    /// 定位强绑桌宠（PM 2026-07-19 惊喜定位修订，对齐 macOS）：出现在桌宠上方
+    /// 定位强绑桌宠（对齐 macOS）：出现在桌宠上方
     /// （桌宠可见时）；桌宠不可用时回退工作区居中锚点。
     /// </summary>
     public partial class QuickEchoPanelWindow : System.Windows.Window
