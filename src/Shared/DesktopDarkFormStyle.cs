@@ -157,8 +157,7 @@ public static class DesktopDarkFormStyle
 
         // XamlReader.Parse returns object; the cast fails if the root element is ever changed from
         // ControlTemplate.
-        var result = (System.Windows.Controls.ControlTemplate)System.Windows.Markup.XamlReader.Parse(xaml);
-        return result;
+        return (System.Windows.Controls.ControlTemplate)System.Windows.Markup.XamlReader.Parse(xaml);
     }
 
     /// <summary>
@@ -223,8 +222,7 @@ public static class DesktopDarkFormStyle
 
         // Keep this markup in step with the TextBox template; the two differ only in TargetType
         // and comments.
-        var result = (System.Windows.Controls.ControlTemplate)System.Windows.Markup.XamlReader.Parse(xaml);
-        return result;
+        return (System.Windows.Controls.ControlTemplate)System.Windows.Markup.XamlReader.Parse(xaml);
     }
 
     /// <summary>
@@ -321,8 +319,7 @@ public static class DesktopDarkFormStyle
 
         // Parsed once, when the static ComboBoxStyle is initialised, and shared by every ComboBox
         // that uses the style.
-        var result = (System.Windows.Controls.ControlTemplate)System.Windows.Markup.XamlReader.Parse(xaml);
-        return result;
+        return (System.Windows.Controls.ControlTemplate)System.Windows.Markup.XamlReader.Parse(xaml);
     }
 
     /// <summary>TextBox style with rounded-border template.</summary>
