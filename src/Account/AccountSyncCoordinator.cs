@@ -279,7 +279,7 @@ public sealed class AccountSyncCoordinator
                 Note: record,
                 ClientMutationId: StableMutationId("note", local.NoteId),
                 DeviceId: Device.Id,
-                BaseVersion: local.Version <= 1 ? (int?)null : local.Version - 1);
+                BaseVersion: local.Version <= 1 ? null : local.Version - 1);
             var response = await _notesApi.UpsertAsync(request, ct, token).ConfigureAwait(false);
             if (response is null) return false;
             // The store confirms only if gen still matches, so a response that arrives after a
@@ -313,7 +313,7 @@ public sealed class AccountSyncCoordinator
             var request = new UpsertCalendarEventRequest(
                 ClientMutationId: StableMutationId("event", local.EventId),
                 DeviceId: Device.Id,
-                BaseVersion: local.Version <= 1 ? (int?)null : local.Version - 1,
+                BaseVersion: local.Version <= 1 ? null : local.Version - 1,
                 Record: new UpsertCalendarEventRecordPayload(
                     EventId: local.EventId,
                     Title: local.Title,
@@ -367,7 +367,7 @@ public sealed class AccountSyncCoordinator
             var request = new UpsertCalendarTodoRequest(
                 ClientMutationId: StableMutationId("todo", local.TodoId),
                 DeviceId: Device.Id,
-                BaseVersion: local.Version <= 1 ? (int?)null : local.Version - 1,
+                BaseVersion: local.Version <= 1 ? null : local.Version - 1,
                 Record: new UpsertCalendarTodoRecordPayload(
                     TodoId: local.TodoId,
                     Title: local.Title,

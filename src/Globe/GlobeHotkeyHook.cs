@@ -96,7 +96,7 @@ public sealed class GlobeHotkeyHook : IDisposable
                     break;
                 case GlobeHotkeyAction.QuickEcho:
                     Raise(OnAltSpace);
-                    return (IntPtr)1;
+                    return 1;
             }
         }
         return CallNextHookEx(_hook, nCode, wParam, lParam);

@@ -285,13 +285,13 @@ public sealed class NotesLocalStore
             // An explicit `completed` on a todo is authoritative; otherwise preserve the
             // prior state, defaulting todos to Active.
             var workflowState = kind == NoteKind.Todo && completed.HasValue
-                ? (NoteWorkflowState?)(isCompleted ? NoteWorkflowState.Completed : NoteWorkflowState.Active)
-                : existing?.WorkflowState ?? (kind == NoteKind.Todo ? NoteWorkflowState.Active : (NoteWorkflowState?)null);
+                ? (isCompleted ? NoteWorkflowState.Completed : NoteWorkflowState.Active)
+                : existing?.WorkflowState ?? (kind == NoteKind.Todo ? NoteWorkflowState.Active : null);
             merged = new AccountNoteRecordView(
                 NoteId: id,
                 Kind: kind,
                 BoardIds: boardIds,
-                PrimaryBoardId: boardIds.Count > 0 ? boardIds[0] : (NoteBoardId?)null,
+                PrimaryBoardId: boardIds.Count > 0 ? boardIds[0] : null,
                 SecondaryTagIds: existing?.SecondaryTagIds,
                 WorkflowState: workflowState,
                 SourceTag: existing?.SourceTag ?? sourceTag,

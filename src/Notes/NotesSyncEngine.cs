@@ -48,7 +48,7 @@ public sealed class NotesSyncEngine
         var nextCursor = startCursor;
         // Starts at startCursor so that when the first page comes back null, the returned cursor
         // is unchanged and the next pull resumes from the same point.
-        var finalCursor = (string?)startCursor;
+        var finalCursor = startCursor;
         var remaining = MaxPages;
         // At most MaxPages × PageLimit = 8 × 500 = 4000 rows are pulled per call; the rest is left
         // for the next call via the returned cursor.

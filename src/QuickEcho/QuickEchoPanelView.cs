@@ -44,7 +44,7 @@ public partial class QuickEchoPanelView : UserControl
     { }
 
     public QuickEchoPanelView(QuickEchoService service)
-        : this((service, (ApiClient?)null))
+        : this((service, null))
     { }
 
     private QuickEchoPanelView((QuickEchoService service, ApiClient? backgroundSyncApiClient) deps)

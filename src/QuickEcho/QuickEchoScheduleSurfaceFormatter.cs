@@ -49,7 +49,7 @@ public static class QuickEchoScheduleSurfaceFormatter
             lines.Add(title);
         }
         lines.Add(TimeRangeLine(start, end, payload.AllDay));
-        var recurring = CalendarRecurringRuleHelper.LocalizedText(payload.RecurrenceRule, (string?)null);
+        var recurring = CalendarRecurringRuleHelper.LocalizedText(payload.RecurrenceRule, null);
         if (!string.IsNullOrEmpty(recurring))
         {
             lines.Add(recurring);
