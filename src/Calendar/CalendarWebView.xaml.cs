@@ -95,13 +95,6 @@ public partial class CalendarWebView : UserControl
     /// </summary>
     private static string JsString(string value) => JsonSerializer.Serialize(value ?? "");
 
-    /// <summary>The calendar page's own origins; other documents get no token.</summary>
-    private static string[] CalendarOrigins() => new[]
-    {
-        $"https://{SurfaceLoader.VirtualHost}".ToLowerInvariant(),
-        new Uri(CloudUrl).GetLeftPart(UriPartial.Authority),
-    };
-
     private static string BuildBridgeScript()
     {
         // The token is captured once when the script is built; later tokens reach the page only
@@ -110,7 +103,7 @@ public partial class CalendarWebView : UserControl
         var theme = GlobalThemeStore.Current;
         return $@"
 (function(){{
-  if ({JsonSerializer.Serialize(CalendarOrigins())}.indexOf(location.origin) < 0) return;
+  if ({JsonSerializer.Serialize(SurfaceLoader.PageOrigins(CloudUrl))}.indexOf(location.origin) < 0) return;
   window.LormeTroNativeBridge = Object.assign(window.LormeTroNativeBridge || {{}}, {{ accountToken: {JsString(token)}, theme: {JsString(theme)}, setGlobalTheme: function(t){{ try{{window.chrome.webview.postMessage(JSON.stringify({{kind:'echo-theme-changed',theme:t}}));}}catch(e){{}} }} }});
   window.chrome.webview.addEventListener('message', function(ev){{
     var d = ev.data; if (typeof d === 'string') {{ try {{ d = JSON.parse(d); }} catch(e){{ return; }} }}

@@ -105,7 +105,7 @@ public partial class NotesWebView : UserControl
         var theme = GlobalThemeStore.Current;
         return $$"""
 (function(){
-  if ({{JsonSerializer.Serialize(NotesOrigins())}}.indexOf(location.origin) < 0) return;
+  if ({{JsonSerializer.Serialize(SurfaceLoader.PageOrigins(CloudUrl))}}.indexOf(location.origin) < 0) return;
   var fields = { accountToken: {{JsString(token)}}, theme: {{JsString(theme)}} };
   function setGlobalTheme(t){ window.chrome.webview.postMessage(JSON.stringify({ kind: 'notes', method: 'setGlobalTheme', args: [t] })); }
   window.EchoNotesBridge = Object.assign(window.EchoNotesBridge || {}, fields, {
@@ -124,21 +124,11 @@ public partial class NotesWebView : UserControl
 """;
     }
 
-    private static string[] NotesOrigins() => new[]
-    {
-        $"https://{SurfaceLoader.VirtualHost}".ToLowerInvariant(),
-        new Uri(CloudUrl).GetLeftPart(UriPartial.Authority).ToLowerInvariant()
-    };
-
-    private static bool IsNotesOrigin(string? url) =>
-        Uri.TryCreate(url, UriKind.Absolute, out var u)
-        && Array.IndexOf(NotesOrigins(), u.GetLeftPart(UriPartial.Authority).ToLowerInvariant()) >= 0;
-
     private async void OnNavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
     {
         // Runs after every successful navigation to the notes page, so the sidecar bridge is
         // injected again on each page load and reload.
-        if (!e.IsSuccess || !IsNotesOrigin(WebView.CoreWebView2?.Source)) return;
+        if (!e.IsSuccess || !SurfaceLoader.IsPageOrigin(WebView.CoreWebView2?.Source, CloudUrl)) return;
         try
         {
             int port = await EchoLaudeSidecar.Shared.EnsureStartedAsync().ConfigureAwait(true);
@@ -184,7 +174,7 @@ public partial class NotesWebView : UserControl
     private async void OnWebMessageReceived(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
         // An outside page could otherwise ask for a token refresh and receive the new token.
-        if (!IsNotesOrigin(e.Source)) return;
+        if (!SurfaceLoader.IsPageOrigin(e.Source, CloudUrl)) return;
         try
         {
             using var doc = JsonDocument.Parse(e.TryGetWebMessageAsString());

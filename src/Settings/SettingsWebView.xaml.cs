@@ -91,21 +91,6 @@ public partial class SettingsWebView : UserControl
     /// </summary>
     private static string JsString(string value) => JsonSerializer.Serialize(value ?? "");
 
-    private static string[] TrustedOrigins() => new[]
-    {
-        new Uri(SettingsUrl).GetLeftPart(UriPartial.Authority),
-        $"https://{SurfaceLoader.VirtualHost}".ToLowerInvariant(),
-    };
-
-    private static bool IsTrustedOrigin(string? source)
-    {
-        if (!Uri.TryCreate(source, UriKind.Absolute, out var u)) return false;
-        var origin = u.GetLeftPart(UriPartial.Authority);
-        foreach (var o in TrustedOrigins())
-            if (string.Equals(origin, o, StringComparison.OrdinalIgnoreCase)) return true;
-        return false;
-    }
-
     private static string BuildCapsJson()
     {
         var opt = ModifierTriggerOptionStore.SelectedOption;
@@ -182,11 +167,10 @@ public partial class SettingsWebView : UserControl
         var deviceId = AppServices.Coordinator?.Device?.Id ?? "";
         var theme = GlobalThemeStore.Current;
         var initialCaps = BuildCapsJson();
-        var trustedOrigins = JsonSerializer.Serialize(TrustedOrigins());
         return $$"""
 
 (function(){
-  if ({{trustedOrigins}}.indexOf(window.location.origin) < 0) return;
+  if ({{JsonSerializer.Serialize(SurfaceLoader.PageOrigins(SettingsUrl))}}.indexOf(window.location.origin) < 0) return;
   var pending = {}; var seq = 0;
   function call(method, args){
     return new Promise(function(resolve, reject){
@@ -247,7 +231,7 @@ public partial class SettingsWebView : UserControl
         // before that point, the error is only logged, and the page's promise for that call never
         // settles.
         var id = "";  // 空 id 表示调用方只需副作用不需 reply
-        if (!IsTrustedOrigin(e.Source)) return;
+        if (!SurfaceLoader.IsPageOrigin(e.Source, SettingsUrl)) return;
         try
         {
             using var doc = JsonDocument.Parse(e.TryGetWebMessageAsString());

@@ -27,6 +27,20 @@ public static class SurfaceLoader
         File.Exists(Path.Combine(ResolveServeRoot(surface), surface, "index.html"));
 
     /// <summary>
+    /// The origins a surface's own page loads from: the local bundle's virtual host and the host of
+    /// its cloud page. Other documents get no token and no bridge.
+    /// </summary>
+    public static string[] PageOrigins(string cloudUrl) => new[]
+    {
+        $"https://{VirtualHost}",
+        new Uri(cloudUrl).GetLeftPart(UriPartial.Authority).ToLowerInvariant(),
+    };
+
+    public static bool IsPageOrigin(string? url, string cloudUrl) =>
+        Uri.TryCreate(url, UriKind.Absolute, out var u)
+        && Array.IndexOf(PageOrigins(cloudUrl), u.GetLeftPart(UriPartial.Authority).ToLowerInvariant()) >= 0;
+
+    /// <summary>
     /// No source of surface updates is configured for this program, so the check only logs and
     /// completes. Never throws.
     /// </summary>
