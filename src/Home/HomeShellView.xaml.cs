@@ -64,6 +64,10 @@ namespace PeldeNor.Home
         }
 
         private readonly AccountStateStore? _accountState;
+
+        /// <summary>An account store that is not signed in keeps the shell on the sign-in page.</summary>
+        private bool RequiresSignIn => _accountState != null && _accountState.Phase != AccountStorePhase.SignedIn;
+
         private bool _navigationSubscribed;
 
         /// <summary>上次 ApplyLoginGate 写入控件的“登录前/后”状态（null=首次必写）。</summary>
@@ -91,8 +95,7 @@ namespace PeldeNor.Home
 
             // A settings request made before this view was loaded has no listener, so the pending
             // focus is checked here. The focus is not consumed here.
-            if (!(_accountState != null && _accountState.Phase != AccountStorePhase.SignedIn) &&
-                HomeNavigationCoordinator.Shared.PendingSettingsFocus is { } focus)
+            if (!RequiresSignIn && HomeNavigationCoordinator.Shared.PendingSettingsFocus is { } focus)
             {
                 _tabSwitcher.Switch(HomeTab.Settings);
             }
@@ -141,7 +144,7 @@ namespace PeldeNor.Home
 
         private void OnNavigationRequested(object? sender, HomeNavigationRequest request)
         {
-            if (_accountState != null && _accountState.Phase != AccountStorePhase.SignedIn) return;
+            if (RequiresSignIn) return;
             _tabSwitcher.Switch(request.TargetTab);
         }
 
@@ -157,8 +160,7 @@ namespace PeldeNor.Home
         {
             // With no account store the gate stays open, so the shell shows the full sidebar
             // without sign-in.
-            bool requiresOnboarding = _accountState != null &&
-                                      _accountState.Phase != AccountStorePhase.SignedIn;
+            bool requiresOnboarding = RequiresSignIn;
 
             // 只在门控硬变化（登录前↔登录后）时强制落默认页，且只跳一次；导航期间不再二次接管选中态。
             bool gateChanged = _lastRequiresOnboarding != requiresOnboarding;
