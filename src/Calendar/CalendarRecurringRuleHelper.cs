@@ -387,17 +387,13 @@ public static class CalendarRecurringRuleHelper
 
         var list = new List<(DateTimeOffset, DateTimeOffset)>();
         var current = masterStart;
-        var iterations = 0;
         var index = 0;
         // Starting at masterStart and stepping by a whole interval keeps every occurrence on the
         // series grid. Only occurrences that start in the window are kept.
-        while (current < windowEnd && iterations < 800)
+        while (current < windowEnd && list.Count < 800)
         {
             if (current >= windowStart)
-            {
                 list.Add((current, current + duration));
-                iterations++;
-            }
 
             var next = step(++index);
             // Stops if stepping fails to move forward, so the loop can never spin without
