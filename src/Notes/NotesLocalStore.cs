@@ -440,9 +440,9 @@ public sealed class NotesLocalStore
     /// <summary>Drops the pending entry only when it is not newer than the confirmed server record.</summary>
     private void RemovePendingIfConfirmed(AccountNoteRecordView serverRecord)
     {
-        var pending = _overlay.Export().PendingLocal.Values.FirstOrDefault(p => p.NoteId == serverRecord.NoteId);
-        if (pending is null || pending.Version <= serverRecord.Version)
-            _overlay.RemovePending(NotesPendingOverlay.OverlayKey(serverRecord.NoteId, null));
+        var key = NotesPendingOverlay.OverlayKey(serverRecord.NoteId, null);
+        if (_overlay.Export().PendingLocal.GetValueOrDefault(key) is not { } pending || pending.Version <= serverRecord.Version)
+            _overlay.RemovePending(key);
     }
 
     /// <summary>Generation-guarded variant of <see cref="ConfirmServerUpsert"/> for workers.</summary>
