@@ -31,7 +31,7 @@ public sealed class NotesSyncEngine
 
     /// <summary>
     /// 从给定 cursor 开始拉取 sync 页面（每页 `?limit=500`，最多 8 页）。
-    /// `<paramref name="seed"/>` 可来自已有本地行，拉取结果在其上合并 upsert/delete。
+    /// `<paramref name="seed"/>` 可来自已有本地行，拉取结果在其上合并 upsert/delete；首页为全量快照时种子作废。
     /// </summary>
     public async Task<(IReadOnlyList<AccountNoteRecordView> Snapshot, string? NextCursor)> FetchAllNotesAsync(
         string? startCursor = null,
@@ -58,6 +58,10 @@ public sealed class NotesSyncEngine
             if (resp is null)
                 break;
 
+            // A full snapshot (the server could not resume from the cursor) replaces the seed
+            // rows, so notes deleted meanwhile on the server do not stay.
+            if (resp.Snapshot.FullSync && nextCursor == startCursor)
+                index.Clear();
             foreach (var u in resp.Upserts)
                 index[u.NoteId] = u;
             // Deletes are applied after upserts, so a note both upserted and deleted in one page

@@ -204,9 +204,16 @@ public class NotesCalendarTests(BackendFixture backend)
         Assert.DoesNotContain(notes.Snapshot(), n => n.NoteId == "n0");
         Assert.Equal("c2", notes.SyncCursor);
 
+        // A full snapshot, sent when the cursor can no longer be resumed, drops a note gone from it.
+        notesPages["c2"] = new AccountNotesSyncResponse(new NotesSyncCursor("", "c3", false), new NotesSyncSnapshot(true, 0),
+            Enumerable.Range(2, 29).Select(Note).ToList(), Array.Empty<NotesSyncDeletedRecord>());
+        await new NotesSyncEngine(new NotesApiClient(http, "http://127.0.0.1:9"), notes, "d").RefreshAsync();
+        Assert.DoesNotContain(notes.Snapshot(), n => n.NoteId == "n1");
+        Assert.Equal(29, notes.Snapshot().Count);
+
         // A later full snapshot with most notes gone is held back once, as a suspicious bulk drop.
         Assert.False(notes.TryApplySyncedSnapshot(new[] { Note(1) }, "c3", notes.BindGeneration));
-        Assert.Equal(30, notes.Snapshot().Count);
+        Assert.Equal(29, notes.Snapshot().Count);
 
         static AccountCalendarEventRecord Event(string id) => new(id, "会", "", "2026-12-15T10:00:00+08:00", "2026-12-15T11:00:00+08:00",
             false, "", "confirmed", "manual", null!, "");
