@@ -68,7 +68,7 @@ public static class TemporalAliasNormalizer
             "relative_day_after_tomorrow",
             TemporalAliasCategory.RelativeDay,
             "统一“后日/后天”为“后天”",
-            new Regex("后(?:日|天)", RegexOptions.Compiled)),
+            new Regex("后(?:日(?![期程记子历志常报])|天)", RegexOptions.Compiled)),
         new TemporalAliasRule(
             "relative_day_dadad_before",
             TemporalAliasCategory.RelativeDay,
@@ -83,7 +83,7 @@ public static class TemporalAliasNormalizer
             "relative_day_before_yesterday",
             TemporalAliasCategory.RelativeDay,
             "统一“前日/前天”为“前天”",
-            new Regex("前(?:日|天)", RegexOptions.Compiled)),
+            new Regex("前(?:日(?![期程记子历志常报])|天)", RegexOptions.Compiled)),
         new TemporalAliasRule(
             "relative_day_today_alias",
             TemporalAliasCategory.RelativeDay,
@@ -158,27 +158,27 @@ public static class TemporalAliasNormalizer
             "month_alias_double_prev_with_day",
             TemporalAliasCategory.MonthAlias,
             "统一“上上个月5号”为“上上月5号”",
-            new Regex($"上上(?:个月|月)({DayOrdinalClass})(?:号|日)?", RegexOptions.Compiled)),
+            new Regex($"上上(?:个月|月)({DayOrdinalClass})(?:号|日|(?!\\w))", RegexOptions.Compiled)),
         new TemporalAliasRule(
             "month_alias_double_next_with_day",
             TemporalAliasCategory.MonthAlias,
             "统一“下下个月5号”为“下下月5号”",
-            new Regex($"下下(?:个月|月)({DayOrdinalClass})(?:号|日)?", RegexOptions.Compiled)),
+            new Regex($"下下(?:个月|月)({DayOrdinalClass})(?:号|日|(?!\\w))", RegexOptions.Compiled)),
         new TemporalAliasRule(
             "month_alias_current_with_day",
             TemporalAliasCategory.MonthAlias,
             "统一“这个月5号/本月5日”为“本月5号”",
-            new Regex($"(?:这个月|本月|这月)({DayOrdinalClass})(?:号|日)?", RegexOptions.Compiled)),
+            new Regex($"(?:这个月|本月|这月)({DayOrdinalClass})(?:号|日|(?!\\w))", RegexOptions.Compiled)),
         new TemporalAliasRule(
             "month_alias_prev_with_day",
             TemporalAliasCategory.MonthAlias,
             "统一“上个月5号”为“上月5号”",
-            new Regex($"上(?:个月|月)({DayOrdinalClass})(?:号|日)?", RegexOptions.Compiled)),
+            new Regex($"上(?:个月|月)({DayOrdinalClass})(?:号|日|(?!\\w))", RegexOptions.Compiled)),
         new TemporalAliasRule(
             "month_alias_next_with_day",
             TemporalAliasCategory.MonthAlias,
             "统一“下个月5号”为“下月5号”",
-            new Regex($"下(?:个月|月)({DayOrdinalClass})(?:号|日)?", RegexOptions.Compiled)),
+            new Regex($"下(?:个月|月)({DayOrdinalClass})(?:号|日|(?!\\w))", RegexOptions.Compiled)),
         new TemporalAliasRule(
             "month_alias_double_prev_plain",
             TemporalAliasCategory.MonthAlias,
@@ -258,12 +258,13 @@ public static class TemporalAliasNormalizer
         var replacements = new List<TemporalAliasReplacement>();
 
         // 先替换更长的相对日期表达，避免被单字“后日/前日”误伤。
+        // “以后日程”“当前日期”这类词里的“后日/前日”不是相对日期，不改。
         displayText = ReplaceLiteral(displayText, new Regex("大大后(?:日|天)", RegexOptions.Compiled), "relative_day_dadad_after", (_, _) => "大大后天", replacements);
         displayText = ReplaceLiteral(displayText, new Regex("大后(?:日|天)", RegexOptions.Compiled), "relative_day_dada_after", (_, _) => "大后天", replacements);
-        displayText = ReplaceLiteral(displayText, new Regex("后(?:日|天)", RegexOptions.Compiled), "relative_day_after_tomorrow", (_, _) => "后天", replacements);
+        displayText = ReplaceLiteral(displayText, new Regex("后(?:日(?![期程记子历志常报])|天)", RegexOptions.Compiled), "relative_day_after_tomorrow", (_, _) => "后天", replacements);
         displayText = ReplaceLiteral(displayText, new Regex("大大前(?:日|天)", RegexOptions.Compiled), "relative_day_dadad_before", (_, _) => "大大前天", replacements);
         displayText = ReplaceLiteral(displayText, new Regex("大前(?:日|天)", RegexOptions.Compiled), "relative_day_dada_before", (_, _) => "大前天", replacements);
-        displayText = ReplaceLiteral(displayText, new Regex("前(?:日|天)", RegexOptions.Compiled), "relative_day_before_yesterday", (_, _) => "前天", replacements);
+        displayText = ReplaceLiteral(displayText, new Regex("前(?:日(?![期程记子历志常报])|天)", RegexOptions.Compiled), "relative_day_before_yesterday", (_, _) => "前天", replacements);
         displayText = ReplaceLiteral(displayText, new Regex("今日|今儿个|今儿", RegexOptions.Compiled), "relative_day_today_alias", (_, _) => "今天", replacements);
         displayText = ReplaceLiteral(displayText, new Regex("明日|明儿个|明儿", RegexOptions.Compiled), "relative_day_tomorrow_alias", (_, _) => "明天", replacements);
         displayText = ReplaceLiteral(displayText, new Regex("昨日|昨儿个|昨儿", RegexOptions.Compiled), "relative_day_yesterday_alias", (_, _) => "昨天", replacements);
@@ -286,13 +287,13 @@ public static class TemporalAliasNormalizer
         displayText = ReplaceLiteral(displayText, new Regex("上(?:星期|礼拜|周)", RegexOptions.Compiled), "week_alias_prev_plain", (_, _) => "上周", replacements);
         displayText = ReplaceLiteral(displayText, new Regex("下(?:星期|礼拜|周)", RegexOptions.Compiled), "week_alias_next_plain", (_, _) => "下周", replacements);
         // The month-with-day rules run before the plain month rules. 这个月5号 therefore becomes 本月5号
-        // in one step instead of 本月 followed by an untouched 5号. The missing 号/日 is always
-        // supplied, so 下个月8 becomes 下月8号.
-        displayText = ReplaceLiteral(displayText, new Regex("上上(?:个月|月)([0-9零一二三四五六七八九十两]{1,3})(?:号|日)?", RegexOptions.Compiled), "month_alias_double_prev_with_day", (_, groups) => "上上月" + BuildMonthDaySuffix(groups[0]), replacements);
-        displayText = ReplaceLiteral(displayText, new Regex("下下(?:个月|月)([0-9零一二三四五六七八九十两]{1,3})(?:号|日)?", RegexOptions.Compiled), "month_alias_double_next_with_day", (_, groups) => "下下月" + BuildMonthDaySuffix(groups[0]), replacements);
-        displayText = ReplaceLiteral(displayText, new Regex("(?:这个月|本月|这月)([0-9零一二三四五六七八九十两]{1,3})(?:号|日)?", RegexOptions.Compiled), "month_alias_current_with_day", (_, groups) => "本月" + BuildMonthDaySuffix(groups[0]), replacements);
-        displayText = ReplaceLiteral(displayText, new Regex("上(?:个月|月)([0-9零一二三四五六七八九十两]{1,3})(?:号|日)?", RegexOptions.Compiled), "month_alias_prev_with_day", (_, groups) => "上月" + BuildMonthDaySuffix(groups[0]), replacements);
-        displayText = ReplaceLiteral(displayText, new Regex("下(?:个月|月)([0-9零一二三四五六七八九十两]{1,3})(?:号|日)?", RegexOptions.Compiled), "month_alias_next_with_day", (_, groups) => "下月" + BuildMonthDaySuffix(groups[0]), replacements);
+        // in one step instead of 本月 followed by an untouched 5号. A missing 号/日 is supplied where
+        // the number ends the word, so 下个月8 becomes 下月8号 while 下个月一起 stays as it is.
+        displayText = ReplaceLiteral(displayText, new Regex("上上(?:个月|月)([0-9零一二三四五六七八九十两]{1,3})(?:号|日|(?!\\w))", RegexOptions.Compiled), "month_alias_double_prev_with_day", (_, groups) => "上上月" + BuildMonthDaySuffix(groups[0]), replacements);
+        displayText = ReplaceLiteral(displayText, new Regex("下下(?:个月|月)([0-9零一二三四五六七八九十两]{1,3})(?:号|日|(?!\\w))", RegexOptions.Compiled), "month_alias_double_next_with_day", (_, groups) => "下下月" + BuildMonthDaySuffix(groups[0]), replacements);
+        displayText = ReplaceLiteral(displayText, new Regex("(?:这个月|本月|这月)([0-9零一二三四五六七八九十两]{1,3})(?:号|日|(?!\\w))", RegexOptions.Compiled), "month_alias_current_with_day", (_, groups) => "本月" + BuildMonthDaySuffix(groups[0]), replacements);
+        displayText = ReplaceLiteral(displayText, new Regex("上(?:个月|月)([0-9零一二三四五六七八九十两]{1,3})(?:号|日|(?!\\w))", RegexOptions.Compiled), "month_alias_prev_with_day", (_, groups) => "上月" + BuildMonthDaySuffix(groups[0]), replacements);
+        displayText = ReplaceLiteral(displayText, new Regex("下(?:个月|月)([0-9零一二三四五六七八九十两]{1,3})(?:号|日|(?!\\w))", RegexOptions.Compiled), "month_alias_next_with_day", (_, groups) => "下月" + BuildMonthDaySuffix(groups[0]), replacements);
         displayText = ReplaceLiteral(displayText, new Regex("上上(?:个月|月)", RegexOptions.Compiled), "month_alias_double_prev_plain", (_, _) => "上上月", replacements);
         displayText = ReplaceLiteral(displayText, new Regex("下下(?:个月|月)", RegexOptions.Compiled), "month_alias_double_next_plain", (_, _) => "下下月", replacements);
         displayText = ReplaceLiteral(displayText, new Regex("这个月|这月|本月", RegexOptions.Compiled), "month_alias_current_plain", (_, _) => "本月", replacements);

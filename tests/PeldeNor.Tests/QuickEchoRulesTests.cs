@@ -21,6 +21,8 @@ public class QuickEchoRulesTests(BackendFixture backend)
         Assert.Equal($"{tomorrow.Year}年{tomorrow.Month}月{tomorrow.Day}日下午开会", result.ExpandedText.Split('，')[0]);
         Assert.Equal(2, result.Replacements.Count);
         Assert.False(result.SkippedByRecurringGuard);
+        Assert.Equal("当前日期和以后日程", TemporalAbsoluteDateExpander.Expand("当前日期和以后日程", now).ExpandedText);
+        Assert.EndsWith("月一起去", TemporalAbsoluteDateExpander.Expand("下个月一起去", now).ExpandedText);
         var weekly = TemporalAbsoluteDateExpander.Expand("每周三下午开会", now);
         Assert.True(weekly.SkippedByRecurringGuard);
         Assert.Equal("每周三下午开会", weekly.ExpandedText);
